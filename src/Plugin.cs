@@ -1,0 +1,205 @@
+using System;
+using BepInEx;
+using BepInEx.Logging;
+using DSPQualitySystem.Diag;
+using DSPQualitySystem.Patches;
+using HarmonyLib;
+using UnityEngine;
+
+namespace DSPQualitySystem
+{
+    [BepInPlugin(GUID, "DSP Quality System", VERSION)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string GUID = "dsp.qualitysystem";
+        public const string VERSION = "0.19.2";
+
+        internal static ManualLogSource Log;
+        private bool _startupReported;
+        private int _pollTicks;
+
+        void Awake()
+        {
+            Log = Logger;
+            try
+            {
+                QualityConfig.Init(Config);
+                Log.LogInfo("[QSystem] === DSP Quality System v" + VERSION + " ===");
+                LogBuildInfo();
+                LogConfig();
+                Log.LogInfo("[QSystem] rule: miner rolls = floor(points/2) (multi-point ore, cap = half); extra upgrade above=" +
+                            QualityConfig.ExtraUpgradeAboveClamped + " guaranteed +2 at=" + QualityConfig.DoubleUpgradeAtClamped);
+                P0_Tables.Apply("Awake");
+            }
+            catch (Exception e) { Log.LogError("[QSystem] Awake (config/tables) failed: " + e); }
+
+            try
+            {
+                var harmony = new Harmony(GUID);
+                harmony.PatchAll(typeof(Plugin).Assembly);
+                int n = 0; var names = new System.Text.StringBuilder();
+                foreach (var m in harmony.GetPatchedMethods())
+                {
+                    n++; if (names.Length > 0) names.Append(", ");
+                    names.Append(m.DeclaringType == null ? "?" : m.DeclaringType.Name).Append('.').Append(m.Name);
+                }
+                Log.LogInfo("[QSystem] Harmony PatchAll OK, harmony=" +
+                            typeof(Harmony).Assembly.GetName().Version + " patchedMethods=" + n);
+                Log.LogInfo("[QSystem] patched: " + names);
+
+                P3_Speed.Apply(harmony);
+                Log.LogInfo("[QSystem][speed] " + P3_Speed.Describe());
+                P3_StationCharge.Apply(harmony);
+                Log.LogInfo("[QSystem][charge] " + P3_StationCharge.Describe());
+                P3_Dismantle.Apply(harmony);
+                Log.LogInfo("[QSystem][dismantle] " + P3_Dismantle.Describe());
+                P4_Isolation.Apply(harmony);
+                Log.LogInfo("[QSystem][isolation] " + P4_Isolation.Describe());
+                P4_ConsumePriority.Apply(harmony);
+                Log.LogInfo("[QSystem][consume] " + P4_ConsumePriority.Describe());
+                P1_DeferredPay.Apply(harmony);
+                Log.LogInfo("[QSystem][deferred] " + P1_DeferredPay.Describe());
+                P5_LabSpeed.Apply(harmony);
+                Log.LogInfo("[QSystem][lab] " + P5_LabSpeed.Describe());
+                P5_TurretFireRate.Apply(harmony);
+                Log.LogInfo("[QSystem][turret] " + P5_TurretFireRate.Describe());
+                P5_PowerGen.Apply(harmony);
+                Log.LogInfo("[QSystem][powergen] " + P5_PowerGen.Describe());
+                P5_PowerRange.Apply(harmony);
+                Log.LogInfo("[QSystem][powerrange] " + P5_PowerRange.Describe());
+                P5_Launcher.Apply(harmony);
+                Log.LogInfo("[QSystem][launcher] " + P5_Launcher.Describe());
+                P5_Sprayer.Apply(harmony);
+                Log.LogInfo("[QSystem][sprayer] " + P5_Sprayer.Describe());
+                P4_StorageGrids.Apply(harmony);
+                Log.LogInfo("[QSystem][storage] " + P4_StorageGrids.Describe());
+                P5_SplitterFilter.Apply(harmony);
+                Log.LogInfo("[QSystem][splitterfilter] " + P5_SplitterFilter.Describe());
+                P5_QualityFilterPicker.Apply(harmony);
+                Log.LogInfo("[QSystem][filterpicker] " + P5_QualityFilterPicker.Describe());
+                P5_SorterFilter.Apply(harmony);
+                Log.LogInfo("[QSystem][sorterfilter] " + P5_SorterFilter.Describe());
+                P5_SorterFilterUi.Apply(harmony);
+                Log.LogInfo("[QSystem][sorterfilter] " + P5_SorterFilterUi.Describe());
+                P6_FilterCopy.Apply(harmony);
+                Log.LogInfo("[QSystem][filtercopy] " + P6_FilterCopy.Describe());
+                P6_ItemQualityBadges.Apply(harmony);
+                Log.LogInfo("[QSystem][badges] " + P6_ItemQualityBadges.Describe());
+                P6_SprayCount.Apply(harmony);
+                Log.LogInfo("[QSystem][spraycount] " + P6_SprayCount.Describe());
+                P7_Recycler.Apply(harmony);
+                Log.LogInfo("[QSystem][recycler] " + P7_Recycler.Describe());
+                InstantBuildCapture.Apply(harmony);
+                Log.LogInfo("[QSystem][build] " + InstantBuildCapture.Describe());
+                P5_TenPointHalo.Install(gameObject);
+                Log.LogInfo("[QSystem][halo] " + P5_TenPointHalo.Describe());
+            }
+            catch (Exception e) { Log.LogError("[QSystem] Harmony PatchAll failed: " + e); }
+        }
+
+        void Update()
+        {
+            try
+            {
+                if (!_startupReported) PollStartup();
+                HandleHotkeys();
+                P5_TenPointHalo.Tick();
+                StorageGrids.Tick();
+            }
+            catch (Exception e) { QualityEnv.WarnOnce("plugin.update", e); }
+        }
+
+        void PollStartup()
+        {
+            _pollTicks++;
+            if (_pollTicks % 30 != 0) return;                 // ~2x/sec
+            try
+            {
+                if (LDB.items == null) return;
+                var dataArray = LDB.items.dataArray;
+                if (dataArray == null || dataArray.Length < 100) return;
+
+                _startupReported = true;
+                Log.LogInfo("[QSystem] LDB ready (items=" + dataArray.Length + "), running startup report.");
+                P0_Tables.Apply("LDB ready");
+                StartupAudit.Run();
+                Log.LogInfo("[QSystem] === startup report complete ===");
+            }
+            catch (Exception e) { _startupReported = true; Log.LogError("[QSystem] startup report failed: " + e); }
+        }
+
+        void HandleHotkeys()
+        {
+            if (!QualityConfig.DevMode) return;
+            if (Input.GetKeyDown(KeyCode.F5)) Probes.DumpAssemblers();
+            if (Input.GetKeyDown(KeyCode.F7)) Probes.DumpPicks();
+            if (Input.GetKeyDown(KeyCode.F8)) Probes.DumpTables();
+            if (Input.GetKeyDown(KeyCode.F9)) Probes.DumpBuildingInc();
+            if (Input.GetKeyDown(KeyCode.F10)) Probes.InjectHandItemQuality();
+            if (Input.GetKeyDown(KeyCode.F11)) Probes.InjectAimedBuildingQuality();
+            if (Input.GetKeyDown(KeyCode.F12)) Probes.DumpMinerStats();
+            if (Input.GetKeyDown(KeyCode.F6)) Probes.DumpAimedMiner();
+        }
+
+        void LogBuildInfo()
+        {
+            try
+            {
+                var path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                string mtime = "-";
+                if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path))
+                    mtime = System.IO.File.GetLastWriteTime(path).ToString("yyyy-MM-dd HH:mm:ss");
+                Log.LogInfo("[QSystem] build: dll=" + path);
+                Log.LogInfo("[QSystem] build: mtime=" + mtime + " assembly=" + typeof(Plugin).Assembly.GetName().Version);
+                Log.LogInfo("[QSystem] env: game=" + Application.version + " unity=" + Application.unityVersion);
+            }
+            catch (Exception e) { Log.LogWarning("[QSystem] build info failed: " + e.Message); }
+        }
+
+        void LogConfig()
+        {
+            Log.LogInfo("[QSystem] cfg isolateBuildingStacks=" + QualityConfig.IsolateBuildingStacks.Value +
+                        " isolateStorageContainers=" + QualityConfig.IsolateStorageContainers.Value +
+                        " | speedBonus=" + QualityConfig.SpeedBonus.Value +
+                        " chargeBonus=" + QualityConfig.ChargeBonus.Value +
+                        " labSpeedBonus=" + QualityConfig.LabSpeedBonus.Value +
+                        " turretFireRateBonus=" + QualityConfig.TurretFireRateBonus.Value +
+                        " powerGenBonus=" + QualityConfig.PowerGenBonus.Value +
+                        " launcherSpeedBonus=" + QualityConfig.LauncherSpeedBonus.Value +
+                        " sprayerIncBonus=" + QualityConfig.SprayerIncBonus.Value +
+                        " | itemQualityBadges=" + QualityConfig.ItemQualityBadges.Value +
+                        " itemQualityBadgeStyle=" + QualityConfig.ItemQualityBadgeStyleNormalized +
+                        " itemQualityBadgeMinPoints=" + QualityConfig.ItemQualityBadgeMinPointsClamped +
+                        " tenPointMarkerStyle=" + QualityConfig.MarkerStyleName +
+                        " tenPointHaloSize=" + QualityConfig.TenPointHaloSizeClamped.ToString("F2") +
+                        " tenPointHaloPulse=" + QualityConfig.HaloPulseEnabled +
+                        " tenPointHaloSpin=" + QualityConfig.HaloSpinClamped.ToString("F1"));
+            Log.LogInfo("[QSystem] cfg builtin=(internal constants, no longer user-editable) enabled=" + true +
+                        " incPerPoint=" + 100 +
+                        " powerPerPoint=" + 250 +
+                        " buildingChancePerPoint=" + 1.5f.ToString("F2") +
+                        " minerChancePerPoint=" + 100f.ToString("F2") +
+                        " maxUpgradeChance=" + 60 +
+                        " maxQuality=" + 10 +
+                        " giveDismantleInc=" + true +
+                        " speedPerPoint=" + 2f.ToString("F2") +
+                        " maxSpeedBonus=" + 50f.ToString("F2") +
+                        " chargePerPoint=" + 2f.ToString("F2") +
+                        " maxChargeBonus=" + 50f.ToString("F2") +
+                        " speedBonusMode=curve" +
+                        " extraUpgradeAbove=" + 6 +
+                        " doubleUpgradeAt=" + 10 +
+                        " preferHighQualityConsume=" + true +
+                        " tenPointHaloColor=FFD24A" +
+                        " tenPointHaloLift=" + 1.2f.ToString("F2") +
+                        " tenPointHaloMax=" + 64 +
+                        " storageQualityGrids=" + false +
+                        " storageQualityGridsPerPoint=" + 0.5f.ToString("F2") +
+                        " storageQualityGridsMax=" + 20 +
+                        " splitterQualityFilter=" + true +
+                        " sorterQualityFilter=" + true +
+                        " debugProbes=" + QualityConfig.DevMode +
+                        " (env DSPQS_DEV=1 enables debug hotkeys/probes)");
+        }
+    }
+}
