@@ -10,6 +10,7 @@ namespace DSPQualitySystem
     public class PlanetQuality
     {
         public int planetId;
+        public readonly object SyncRoot = new object();
         public byte[] buildingInc = new byte[0];
         public int[] poolInc = new int[0];
         public int[] poolCount = new int[0];

@@ -59,6 +59,8 @@ namespace DSPQualitySystem
                 Log.LogInfo("[QSystem][consume] " + P4_ConsumePriority.Describe());
                 P1_DeferredPay.Apply(harmony);
                 Log.LogInfo("[QSystem][deferred] " + P1_DeferredPay.Describe());
+                P1_ConstructionGuard.Apply(harmony);
+                Log.LogInfo("[QSystem][construction] " + P1_ConstructionGuard.Describe());
                 P5_LabSpeed.Apply(harmony);
                 Log.LogInfo("[QSystem][lab] " + P5_LabSpeed.Describe());
                 P5_TurretFireRate.Apply(harmony);
@@ -89,6 +91,8 @@ namespace DSPQualitySystem
                 Log.LogInfo("[QSystem][spraycount] " + P6_SprayCount.Describe());
                 P7_Recycler.Apply(harmony);
                 Log.LogInfo("[QSystem][recycler] " + P7_Recycler.Describe());
+                P8_OrbitalRingCompat.Apply(harmony);
+                Log.LogInfo("[QSystem][orbitalring] " + P8_OrbitalRingCompat.Describe());
                 InstantBuildCapture.Apply(harmony);
                 Log.LogInfo("[QSystem][build] " + InstantBuildCapture.Describe());
                 P5_TenPointHalo.Install(gameObject);

@@ -250,6 +250,23 @@ namespace DSPQualitySystem
 			return level;
 		}
 
+		/// <summary>Take up to count items off a pool average at poolInc/poolCount clamped
+		/// to 0..maxLevel; a level below minPerItem takes nothing. Returns level * taken.</summary>
+		public static int TakeStackAbove(int poolInc, int poolCount, int count, int minPerItem, int maxLevel, out int remainingPoints, out int remainingCount)
+		{
+			remainingPoints = poolInc;
+			remainingCount = poolCount;
+			int n = count < poolCount ? count : poolCount;
+			if (n <= 0) return 0;
+			int level = poolInc / poolCount;
+			if (level < 0) level = 0;
+			else if (level > maxLevel) level = maxLevel;
+			if (level < minPerItem) return 0;
+			remainingPoints = poolInc - level * n;
+			remainingCount = poolCount - n;
+			return level * n;
+		}
+
 		/// <summary>Clamp an integer INC level into 0..maxLevel.</summary>
 		public static int ClampLevel(int level, int maxLevel)
 		{

@@ -1,5 +1,8 @@
 namespace DSPQualitySystem
 {
+    /// <summary>Per-coater recycler account: the quality points it holds.</summary>
+    public struct RecyclerState { public int Points; }
+
     /// <summary>
     /// Pure, dependency-free harvest-to-points math for the per-planet quality
     /// recycler. Bonus (INC) slots of harvested items are converted 1:1 into quality

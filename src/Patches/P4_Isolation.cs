@@ -110,8 +110,7 @@ namespace DSPQualitySystem.Patches
                 prefix: new HarmonyMethod(prefix),
                 postfix: null,
                 transpiler: null,
-                finalizer: null,
-                ilmanipulator: null);
+                finalizer: null);
 
             if (Plugin.Log != null)
             {

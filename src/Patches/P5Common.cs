@@ -95,7 +95,7 @@ namespace DSPQualitySystem.Patches
             }
         }
 
-        internal static void Effective(ref long hits, string feature, string suffix)
+        internal static void Effective(ref long hits, string feature, string suffix = null)
         {
             try
             {

@@ -59,7 +59,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
 
-                harmony.Patch(target, new HarmonyMethod(prefix), null, null, null, null);
+                harmony.Patch(target, new HarmonyMethod(prefix), null, null, null);
                 _armed = true;
                 P5Common.Info("[QSystem][lab] patch registered: LabComponent.InternalUpdateResearch prefix=Prefix (power *= quality curve factor)");
                 P5Common.Info("[QSystem][lab] armed: research lab research speed bonus (labSpeedBonus=" + QualityConfig.LabSpeedBonus.Value.ToString() + ")");

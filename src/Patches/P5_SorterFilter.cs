@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using DSPQualitySystem.Util;
 using HarmonyLib;
 using UnityEngine;
 
@@ -378,7 +377,7 @@ namespace DSPQualitySystem.Patches
                     WarnOnce("tick.handlers", "TickPrefix/TickPostfix not found");
                     return 0;
                 }
-                harmony.Patch(target, new HarmonyMethod(prefix), new HarmonyMethod(postfix), null, null, null);
+                harmony.Patch(target, new HarmonyMethod(prefix), new HarmonyMethod(postfix), null, null);
                 return 1;
             }
             catch (Exception e)
@@ -411,8 +410,8 @@ namespace DSPQualitySystem.Patches
                     WarnOnce("belt.targets", "CargoPath.TryPickItem overloads not found");
                     return 0;
                 }
-                harmony.Patch(target, new HarmonyMethod(prefix) { priority = Priority.High }, null, null, null, null);
-                harmony.Patch(targetNeeds, new HarmonyMethod(prefixNeeds) { priority = Priority.High }, null, null, null, null);
+                harmony.Patch(target, new HarmonyMethod(prefix) { priority = Priority.High }, null, null, null);
+                harmony.Patch(targetNeeds, new HarmonyMethod(prefixNeeds) { priority = Priority.High }, null, null, null);
                 count = 2;
             }
             catch (Exception e)
@@ -438,7 +437,7 @@ namespace DSPQualitySystem.Patches
                     WarnOnce("pickfrom.targets", "PlanetFactory.PickFrom(uint,...) not found");
                     return 0;
                 }
-                harmony.Patch(target, new HarmonyMethod(prefix) { priority = Priority.High }, null, null, null, null);
+                harmony.Patch(target, new HarmonyMethod(prefix) { priority = Priority.High }, null, null, null);
                 return 1;
             }
             catch (Exception e)

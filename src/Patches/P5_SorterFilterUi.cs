@@ -89,7 +89,7 @@ namespace DSPQualitySystem.Patches
                 if (t == null) { return 0; }
                 MethodInfo m = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
                 if (m == null) { return 0; }
-                harmony.Patch(m, null, new HarmonyMethod(postfix), null, null, null);
+                harmony.Patch(m, null, new HarmonyMethod(postfix), null, null);
                 return 1;
             }
             catch (Exception e)

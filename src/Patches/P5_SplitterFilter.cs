@@ -181,7 +181,7 @@ namespace DSPQualitySystem.Patches
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                     null, new Type[] { typeof(SplitterComponent).MakeByRefType() }, null);
                 if (m == null) { return 0; }
-                harmony.Patch(m, new HarmonyMethod(prefix), null, null, null, null);
+                harmony.Patch(m, new HarmonyMethod(prefix), null, null, null);
                 return 1;
             }
             catch (Exception e)

@@ -1,0 +1,20 @@
+// Stand-in for BepInEx's BepInPlugin attribute (namespace BepInEx). Plain working replacement written from src/'s use; not BepInEx's code.
+using System;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; protected set; }
+        public string Name { get; protected set; }
+        public Version Version { get; protected set; }
+
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new Version(Version);
+        }
+    }
+}
