@@ -1129,7 +1129,7 @@ namespace DSPQualitySystem
 				cargoIds[found] = cargoId;
 				markerIndexes[found] = pos;
 				found++;
-				pos++;
+				pos += 6; // past the cargo's trailing 255, which would lead back to this marker
 			}
 			return found;
 		}

@@ -12,6 +12,7 @@ namespace DSPQualitySystem.Patches
             try
             {
                 QualityData.ClearAll();
+                QualityData.ClearAllRecyclers();
                 StorageGrids.ResetRuntime();
                 P5_SplitterFilter.ResetState();
                 P5_SorterFilter.ResetState();

@@ -36,6 +36,7 @@ namespace DSPQualitySystem.Patches
                 // A game may load without passing through an (overridden) exit
                 // path first; reset the runtime mirrors either way.
                 StorageGrids.ResetRuntime();
+                QualityData.ClearAllRecyclers();
                 P5_SplitterFilter.ResetState();
                 P5_SorterFilter.ResetState();
                 P5_PowerRange.ResetState();

@@ -692,6 +692,18 @@ public class FactoryStorage
     {
         if (id > 0 && id < storageCursor) storagePool[id] = null;
     }
+
+    // A box built on top of another: links the two and points every box of the stack at its top.
+    public void StackStorage(int lowerId, int upperId)
+    {
+        StorageComponent lower = storagePool[lowerId], upper = storagePool[upperId];
+        lower.nextStorage = upper;
+        upper.previousStorage = lower;
+        StorageComponent s = lower, top = upper;
+        while (s.previousStorage != null) s = s.previousStorage;
+        while (top.nextStorage != null) top = top.nextStorage;
+        for (; s != null; s = s.nextStorage) s.topStorage = top;
+    }
 }
 
 public enum EStorageType { Default = 0, Fuel = 1, Filtered = 2, Ammo = 3, Bomb = 4, Fighter = 5 }

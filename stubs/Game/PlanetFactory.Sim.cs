@@ -103,15 +103,18 @@ public partial class PlanetFactory
     int PickFromStorage(int entityId, int filter, int[] needs, out int takenInc)
     {
         takenInc = 0;
-        StorageComponent s = StorageOfEntity(entityId);
-        if (s == null) return 0;
-        for (int g = s.size - 1; g >= 0; g--)
+        StorageComponent box = StorageOfEntity(entityId);
+        // Stacked boxes: the pick starts at the top of the stack and goes down to this box.
+        for (StorageComponent s = box == null ? null : box.topStorage; s != null; s = s == box ? null : s.previousStorage)
         {
-            int item = s.grids[g].itemId;
-            if (item <= 0 || s.grids[g].count <= 0 || (filter != 0 && filter != item) || !FactorySystem.NeedsMatch(needs, item)) continue;
-            int count = 1;
-            s.TakeTailItems(ref item, ref count, out takenInc, false);
-            return count > 0 ? item : 0;
+            for (int g = s.size - 1; g >= 0; g--)
+            {
+                int item = s.grids[g].itemId;
+                if (item <= 0 || s.grids[g].count <= 0 || (filter != 0 && filter != item) || !FactorySystem.NeedsMatch(needs, item)) continue;
+                int count = 1;
+                s.TakeTailItems(ref item, ref count, out takenInc, false);
+                return count > 0 ? item : 0;
+            }
         }
         return 0;
     }
