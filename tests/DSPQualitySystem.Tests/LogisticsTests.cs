@@ -169,17 +169,18 @@ namespace DSPQualitySystem.Tests
             SetFilter("SetSplitterRule", P, e, port, QualityMath.PackSplitterRule(item, min));
         }
 
+        // B takes 2+, C takes 5+, D has no rule: the 6 meets both and goes to C, the higher minimum.
         [Fact]
         public void Splitter_rules_send_each_cargo_to_the_highest_minimum_it_meets()
         {
             host.NewGame();
             int[] b;
             int e = Splitter(out b);
-            Rule(e, 2, 0, 2);
-            Rule(e, 1, 0, 5);
+            Rule(e, 1, 0, 2);
+            Rule(e, 2, 0, 5);
             host.Frames(40);
-            Assert.Equal(new List<int> { 6 }, Points(b[1]));
-            Assert.Equal(new List<int> { 3 }, Points(b[2]));
+            Assert.Equal(new List<int> { 3 }, Points(b[1]));
+            Assert.Equal(new List<int> { 6 }, Points(b[2]));
             Assert.Equal(new List<int> { 0 }, Points(b[3]));
             Assert.Empty(Points(b[0]));
         }
