@@ -320,8 +320,6 @@ namespace DSPQualitySystem.Save
             sorterCount = 0;
             bool firstPlanet = true;
 
-            // A planet whose only data is a recycler account still needs its node.
-            foreach (int recyclerPlanet in QualityData.PlanetIdsWithRecyclers()) QualityData.GetOrCreate(recyclerPlanet);
             foreach (KeyValuePair<int, PlanetQuality> kv in QualityData.planets)
             {
                 PlanetQuality pq = kv.Value;
