@@ -14,7 +14,9 @@ namespace DSPQualitySystem.Patches
         {
             try
             {
-                int planetId = QualityEnv.CurrentPlanetId;
+                // Outside a factory tick the recipe is set on the local planet (not the last ticked one).
+                int planetId = QualityEnv.AmbientPlanetId > 0 ? QualityEnv.AmbientPlanetId
+                    : (GameMain.localPlanet != null ? GameMain.localPlanet.id : -1);
                 if (planetId < 0)
                 {
                     return;
