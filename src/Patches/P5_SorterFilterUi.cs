@@ -188,6 +188,8 @@ namespace DSPQualitySystem.Patches
                 if (w.filterText != null)
                 {
                     string preamble = w.filterText.text;
+                    int cut = preamble == null ? -1 : preamble.IndexOf("  品质≥", StringComparison.Ordinal);
+                    if (cut >= 0) { preamble = preamble.Substring(0, cut); }
                     w.filterText.text = QualityMath.SorterFilterText(preamble, next);
                 }
                 QualityEnv.LogInfo(Tag + "ui threshold p=" + planetId + " e=" + entityId + " " + old + " -> " + next + " clicks=" + _clicks);

@@ -373,7 +373,6 @@ namespace DSPQualitySystem.Patches
                 if ((splitter && !_clipSplitter) || (sorter && !_clipSorter)) return;   // 종류 불일치 → 건드리지 않음
                 if (splitter) for (int i = 0; i < 4; i++) QualityData.SetSplitterRule(pid, entityId, i, _clipRules[i]);
                 if (sorter) QualityData.SetSorterMin(pid, entityId, _clipMin);
-                _pastes++;
                 P5Common.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + protoId + " from=" + _clipProtoId + " min=" + _clipMin);
             }
             catch (Exception ex) { P5Common.WarnOnce("filtercopy.apply-to", ex.ToString()); }
@@ -398,7 +397,6 @@ namespace DSPQualitySystem.Patches
                 if (protoId > 0 && protoId != targetProtoId) return false;
                 if (splitter) for (int i = 0; i < 4; i++) { int rule = rules != null && i < rules.Length ? rules[i] : 0; QualityData.SetSplitterRule(pid, entityId, i, rule); }
                 if (sorter) QualityData.SetSorterMin(pid, entityId, min);
-                _pastes++;
                 P5Common.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + targetProtoId + " kind=" + kind + " min=" + min);
                 return true;
             }

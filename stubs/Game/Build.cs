@@ -291,6 +291,12 @@ public struct BuildingParameters
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CopyFromFactoryObject(int objectId, PlanetFactory factory, bool copyInserters, bool copyLogistics)
     {
+        return ReadFrom(objectId, factory);
+    }
+
+    // Reads a building's item, recipe and filter (the blueprint maker reads buildings this way too).
+    internal bool ReadFrom(int objectId, PlanetFactory factory)
+    {
         if (factory == null || objectId <= 0 || objectId >= factory.entityCursor || factory.entityPool[objectId].id != objectId) return false;
         EntityData e = factory.entityPool[objectId];
         itemId = e.protoId;
@@ -368,7 +374,7 @@ public static class BlueprintUtils
         for (int i = 0; i < _objCount && i < _objIds.Length; i++)
         {
             BuildingParameters p = new BuildingParameters();
-            if (!p.CopyFromFactoryObject(_objIds[i], factory, false, false)) continue;
+            if (!p.ReadFrom(_objIds[i], factory)) continue;
             int[] parameters = null;
             int count = 0;
             p.ToParamsArray(ref parameters, ref count);

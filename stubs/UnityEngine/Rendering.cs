@@ -82,10 +82,19 @@ namespace UnityEngine
         }
     }
 
-    // Holds a shader name; Find gives the same holder for the same name.
+    // Holds a shader name; Find gives the same holder for the same name. The built-in shaders named
+    // below declare their properties (a material made from one holds their defaults); others declare none.
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
+        private static readonly Dictionary<string, string[]> s_BuiltinProperties = new Dictionary<string, string[]>
+        {
+            { "Legacy Shaders/Particles/Additive", new[] { "_TintColor", "_MainTex", "_InvFade" } },
+            { "Sprites/Default", new[] { "_MainTex", "_Color" } },
+            { "Unlit/Transparent", new[] { "_MainTex" } },
+        };
+
+        internal string[] properties = new string[0];
 
         private Shader() { }
 
@@ -99,6 +108,8 @@ namespace UnityEngine
                 {
                     s = new Shader();
                     s.name = name;
+                    string[] props;
+                    if (s_BuiltinProperties.TryGetValue(name, out props)) s.properties = props;
                     s_Shaders[name] = s;
                 }
                 return s;
@@ -106,7 +117,7 @@ namespace UnityEngine
         }
     }
 
-    // Holds its shader and the property values set on it; HasProperty tells whether a value is held.
+    // Holds its shader's property values (defaults, then what is set); HasProperty tells whether one is held.
     public class Material : Object
     {
         private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
@@ -115,6 +126,9 @@ namespace UnityEngine
         {
             this.shader = shader;
             renderQueue = 2000;
+            if (shader != null)
+                foreach (string p in shader.properties)
+                    m_Values[p] = p.EndsWith("Color") ? (object)Color.white : p.EndsWith("Tex") ? null : (object)1f;
         }
 
         public Material(Material source)
