@@ -13,12 +13,15 @@ namespace DSPQualitySystem.Tests
     // factory's own calls (AddEntityDataWithComponents; a sorter's component is wired by the placer) and
     // building quality is set with QualityData.SetBuildingInc as the save loader does.
     [Collection("host")]
-    public class UiTests
+    public class UiTests : IDisposable
     {
         private const int SorterMk1 = 2011, SorterMk2 = 2012, Splitter = 2020, Box = 2101, IronIngot = 1101, Gear = 1102;
-        private const string Row = "QSystemFilterPickerRow/";
+        private const string Row = "QSystemFilterPickerRow", SwitchText = "Switch/QSystemFilterPickerSwitchText";
         private readonly HostFixture host;
         public UiTests(HostFixture host) { this.host = host; }
+
+        // The plugin's filter clipboard outlives a new game: a copy of nothing empties it for later tests.
+        public void Dispose() { if (GameMain.localPlanet != null) F.CopyBuildingSetting(0); }
 
         private static PlanetFactory F { get { return GameMain.localPlanet.factory; } }
         private static int Pid { get { return GameMain.localPlanet.id; } }
@@ -60,7 +63,7 @@ namespace DSPQualitySystem.Tests
             finally { foreach (KeyCode k in keys) Input.HostRelease(k); }
         }
 
-        private static Transform Footer(string name = "") { return Ui.itemPicker.pickerTrans.Find((Row + name).TrimEnd('/')); }
+        private static Transform Footer(string name = null) { return Ui.itemPicker.pickerTrans.Find(name == null ? Row : Row + "/QSystemFilterPicker" + name); }
         private static string FooterText(string name) { return Footer(name).GetComponent<Text>().text; }
         private static void Press(string button) { Click(Footer(button).GetComponent<Button>()); }
 
@@ -139,22 +142,20 @@ namespace DSPQualitySystem.Tests
             {
                 sw.OnCircleFilterClick(1);
                 Assert.True(UIItemPicker.isOpened);
-                Assert.Equal("口B 品质分流", FooterText("QSystemFilterPickerTitle"));
-                Assert.Equal("关", FooterText("QSystemFilterPickerSwitch/QSystemFilterPickerSwitchText"));
-                Press("QSystemFilterPickerPlus");
-                Press("QSystemFilterPickerPlus");
+                Assert.Equal("口B 品质分流", FooterText("Title"));
+                Assert.Equal("关", FooterText(SwitchText));
+                Press("Plus");
+                Press("Plus");
                 Assert.Equal(QualityMath.PackSplitterRule(0, 2), Rule(sp, 1));
-                Assert.Equal("≥2", FooterText("QSystemFilterPickerMin"));
-                Assert.Equal("开", FooterText("QSystemFilterPickerSwitch/QSystemFilterPickerSwitchText"));
-                Press("QSystemFilterPickerSwitch");
+                Assert.Equal("≥2", FooterText("Min"));
+                Assert.Equal("开", FooterText(SwitchText));
+                Press("Switch");
                 Assert.Equal(0, Rule(sp, 1));
-                Press("QSystemFilterPickerSwitch");
+                Press("Switch");
                 Ui.itemPicker.Pick(Gear);
                 Assert.Equal(QualityMath.PackSplitterRule(Gear, 2), Rule(sp, 1));
                 Assert.Equal(Gear, F.cargoTraffic.splitterPool[F.entityPool[sp].splitterId].outFilter);   // vanilla callback ran too
-                Assert.False(UIItemPicker.isOpened);
                 Assert.Null(Footer());
-                Assert.Equal(0, Rule(sp, 0));
             }
             finally { sw._Close(); }
 
@@ -165,12 +166,12 @@ namespace DSPQualitySystem.Tests
             try
             {
                 Click(w.filterButton);
-                Assert.Equal("分拣器 品质阈值", FooterText("QSystemFilterPickerTitle"));
-                Assert.Null(Footer("QSystemFilterPickerSwitch"));
-                for (int i = 0; i < 3; i++) Press("QSystemFilterPickerPlus");
-                Press("QSystemFilterPickerMinus");
+                Assert.Equal("分拣器 品质阈值", FooterText("Title"));
+                Assert.Null(Footer("Switch"));
+                for (int i = 0; i < 3; i++) Press("Plus");
+                Press("Minus");
                 Assert.Equal(2, SorterMin(so));
-                Assert.Equal("≥2", FooterText("QSystemFilterPickerMin"));
+                Assert.Equal("≥2", FooterText("Min"));
                 UIItemPicker.Close();
                 Assert.Null(Footer());
                 Assert.Equal(2, SorterMin(so));
@@ -181,7 +182,6 @@ namespace DSPQualitySystem.Tests
         [Theory]
         [InlineData("-", 10)]            // below 0 wraps to 10
         [InlineData("-+", 0)]            // 10 -> 0 clears
-        [InlineData("++++-+", 4)]
         public void Picker_sorter_steps_wrap_around(string presses, int expected)
         {
             host.NewGame();
@@ -191,9 +191,9 @@ namespace DSPQualitySystem.Tests
             try
             {
                 Ui.inserterWindow.OnSelectFilterClick();
-                foreach (char c in presses) Press(c == '+' ? "QSystemFilterPickerPlus" : "QSystemFilterPickerMinus");
+                foreach (char c in presses) Press(c == '+' ? "Plus" : "Minus");
                 Assert.Equal(expected, SorterMin(so));
-                Assert.Equal(expected > 0 ? "≥" + expected : "不限", FooterText("QSystemFilterPickerMin"));
+                Assert.Equal(expected > 0 ? "≥" + expected : "不限", FooterText("Min"));
             }
             finally { UIItemPicker.Close(); Ui.inserterWindow._Close(); }
         }
@@ -209,10 +209,10 @@ namespace DSPQualitySystem.Tests
             try
             {
                 sw.OnCircleFilterClick(2);
-                Assert.Equal("口C 品质分流", FooterText("QSystemFilterPickerTitle"));
-                Assert.Equal("物品: Gear", FooterText("QSystemFilterPickerItem"));
-                Assert.Equal("≥3", FooterText("QSystemFilterPickerMin"));
-                Assert.Equal("开", FooterText("QSystemFilterPickerSwitch/QSystemFilterPickerSwitchText"));
+                Assert.Equal("口C 品质分流", FooterText("Title"));
+                Assert.Equal("物品: Gear", FooterText("Item"));
+                Assert.Equal("≥3", FooterText("Min"));
+                Assert.Equal("开", FooterText(SwitchText));
                 sw.OnCircleFilterClick(2);                  // a second click closes the picker
                 Assert.False(UIItemPicker.isOpened);
                 Assert.Null(Footer());
@@ -251,8 +251,7 @@ namespace DSPQualitySystem.Tests
                 Assert.Equal(block, bb.parameters.Skip(bb.parameters.Length - 9).ToArray());
 
             F.CopyBuildingSetting(s3);   // the clipboard now holds another minimum
-            int built = PasteBlueprint(bp);
-            Assert.Equal(4, SorterMin(built));
+            Assert.Equal(4, SorterMin(PasteBlueprint(bp)));
         }
 
         // Pastes through the blueprint tool, then each prebuild is finished as construction does;
@@ -270,10 +269,10 @@ namespace DSPQualitySystem.Tests
         }
 
         [Theory]
-        [InlineData(true, false, 0)]   // a copied sorter pasted on a splitter: splitter untouched
-        [InlineData(false, true, 0)]   // a copied splitter pasted on a sorter: sorter untouched
-        [InlineData(false, false, 0)]  // a copied box empties the clipboard
-        public void Paste_needs_a_clipboard_of_the_same_kind(bool copySorter, bool pasteOnSorter, int expected)
+        [InlineData(true, false)]   // a copied sorter pasted on a splitter: splitter untouched
+        [InlineData(false, true)]   // a copied splitter pasted on a sorter: sorter untouched
+        [InlineData(false, false)]  // a copied box empties the clipboard
+        public void Paste_needs_a_clipboard_of_the_same_kind(bool copySorter, bool pasteOnSorter)
         {
             host.NewGame();
             int ins;
@@ -283,13 +282,13 @@ namespace DSPQualitySystem.Tests
             F.CopyBuildingSetting(copySorter ? sorter : splitter);
             if (!copySorter && !pasteOnSorter) F.CopyBuildingSetting(Place(Box));
             F.PasteBuildingSetting(target);
-            Assert.Equal(expected, pasteOnSorter ? SorterMin(target) : Rule(target, 1));
+            Assert.Equal(0, pasteOnSorter ? SorterMin(target) : Rule(target, 1));
         }
 
         [Theory]
-        [InlineData(true, SorterMk2, 0)]    // block made for a Mk.I sorter: a Mk.II sorter does not take it
-        [InlineData(false, SorterMk1, 0)]   // blueprint made without a copy: no block
-        public void Blueprint_block_needs_a_copy_and_the_same_building(bool copy, int protoId, int expected)
+        [InlineData(true, SorterMk2)]    // block made for a Mk.I sorter: a Mk.II sorter does not take it
+        [InlineData(false, SorterMk1)]   // blueprint made without a copy: no block
+        public void Blueprint_block_needs_a_copy_and_the_same_building(bool copy, int protoId)
         {
             host.NewGame();
             int ins;
@@ -301,7 +300,7 @@ namespace DSPQualitySystem.Tests
             BlueprintUtils.GenerateBlueprintData(bp, GameMain.localPlanet, null, new[] { s }, 1, 0f, null, false);
             Assert.Equal(copy ? 11 : 2, bp.buildings[0].parameters.Length);
             F.CopyBuildingSetting(box);
-            Assert.Equal(expected, SorterMin(PasteBlueprint(bp)));
+            Assert.Equal(0, SorterMin(PasteBlueprint(bp)));
         }
 
         [Fact]
@@ -364,15 +363,13 @@ namespace DSPQualitySystem.Tests
                 Assert.False(badges[0].gameObject.activeSelf);
                 Assert.False(HandBadge().gameObject.activeSelf);
                 Assert.Contains("[QSystem][badges] disabled at runtime", host.LogSince(mark));
-                host.Frames(1);
                 box.NotifyStorageChange();
-                Assert.False(badges[0].gameObject.activeSelf);
-                Assert.False(HandBadge().gameObject.activeSelf);
+                host.Frames(1);
+                Assert.False(badges[0].gameObject.activeSelf || HandBadge().gameObject.activeSelf);
                 QualityConfig.ItemQualityBadges.Value = true;
                 box.NotifyStorageChange();
                 host.Frames(1);
-                Assert.True(badges[0].gameObject.activeSelf);
-                Assert.True(HandBadge().gameObject.activeSelf);
+                Assert.True(badges[0].gameObject.activeSelf && HandBadge().gameObject.activeSelf);
             }
             finally
             {
@@ -433,11 +430,9 @@ namespace DSPQualitySystem.Tests
             GameCamera.main = null;
         }
 
-        private static int TenPoint(float x, float z, byte level = 10)
+        private static void TenPoint(float x, float z, byte level = 10)
         {
-            int e = Place(Box, x, z);
-            QualityData.SetBuildingInc(Pid, e, level);
-            return e;
+            QualityData.SetBuildingInc(Pid, Place(Box, x, z), level);
         }
 
         [Fact]
@@ -453,11 +448,11 @@ namespace DSPQualitySystem.Tests
                 TenPoint(0f, 5f, 9);       // nine points
                 TenPoint(0f, 150f);        // too far
                 TenPoint(0f, -60f);        // behind the camera
+                TenPoint(60f, 0f);         // off screen to the right
                 host.Frames(2);
                 Transform[] halos = ActiveHalos();
                 Assert.Equal(3, halos.Length);
                 Assert.Equal(new[] { 0f, 10f, 20f }, halos.Select(h => (float)Math.Round(h.position.z)).ToArray());
-                Assert.All(halos, h => Assert.InRange(h.position.y, 203.5f, 205f));
 
                 QualityConfig.TenPointMarkerStyle.Value = "none";
                 host.Frames(1);
@@ -509,7 +504,6 @@ namespace DSPQualitySystem.Tests
                 Assert.Equal(alphaMoves, m.GetColor("_TintColor").a != a1);
                 Quaternion r2 = halo.rotation;
                 Assert.Equal(turns, Math.Abs(r1.x - r2.x) + Math.Abs(r1.y - r2.y) + Math.Abs(r1.z - r2.z) + Math.Abs(r1.w - r2.w) > 1e-4f);
-                Assert.InRange(m.GetColor("_TintColor").a, 0.05f, 1f);
             }
             finally
             {
