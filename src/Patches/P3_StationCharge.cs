@@ -8,8 +8,8 @@ namespace DSPQualitySystem.Patches
     internal static class P3_StationCharge
     {
 
-        // Postfix on StationComponent.SetPCState: raises energyPerTick and the station's
-        // pcPool slot requiredEnergy to the quality charge cap. Only raises the cap, never lowers it.
+        // Postfix on StationComponent.SetPCState: raises the station's pcPool slot requiredEnergy
+        // to the quality charge cap. Only raises the cap, never lowers it.
 
         // Set to true one time when Apply has been registered, read by describe for use.
         private static bool _armed = false;
@@ -92,7 +92,7 @@ namespace DSPQualitySystem.Patches
                 harmony.Patch(target, prefix: null, postfix: new HarmonyMethod(postfix));
                 _armed = true;
                 LogInfo("[QSystem][charge] patch registered: StationComponent.SetPCState postfix=StationChargeCapPostfix "
-                    + "(energyPerTick + pcPool.requiredEnergy; power path retired in v0.11.0)");
+                    + "(pcPool.requiredEnergy; power path retired in v0.11.0)");
                 LogInfo("[QSystem][charge] armed: station charge cap bonus (mode=" + (QualityConfig.SpeedBonusIsCurve ? "curve" : "linear")
                     + " chargePerPoint=" + QualityConfig.ChargePerPointClamped.ToString("F1") + " maxChargeBonus=" + QualityConfig.MaxChargeBonusClamped.ToString("F1") + "%)");
             }
@@ -105,7 +105,8 @@ namespace DSPQualitySystem.Patches
         // ========================= Postfix =========================
         //
         // The cap is computed by QualityMath.ChargeCapFrom from the station's current energyPerTick,
-        // energy, energyMax and quality level, and written to energyPerTick and pcPool[pcId].requiredEnergy.
+        // energy, energyMax and quality level, and written to pcPool[pcId].requiredEnergy only
+        // (energyPerTick is the player's set rate and the next call's base).
         private static void StationChargeCapPostfix(ref StationComponent __instance, PowerConsumerComponent[] pcPool)
         {
             if (QualityConfig.ChargeBonus == null || !QualityConfig.ChargeBonus.Value) return;
@@ -135,7 +136,6 @@ namespace DSPQualitySystem.Patches
                 // only raise the cap, never lower it
                 if (cap <= 0 || cap <= ePerTick) return;
 
-                __instance.energyPerTick = cap;
                 pcPool[pcIdInst].requiredEnergy = cap;
                 float factor = (float)cap / (float)ePerTick;
                 _effective++;
@@ -169,7 +169,7 @@ namespace DSPQualitySystem.Patches
                     + " chargePerPoint=" + QualityConfig.ChargePerPointClamped.ToString("F1")
                     + " cap=" + QualityConfig.MaxChargeBonusClamped.ToString("F1") + "%"
                     + "; cap effective=" + _effective.ToString()
-                    + " env=none [postfix on StationComponent.SetPCState: energyPerTick & pcPool.requiredEnergy; power path retired in v0.11.0])";
+                    + " env=none [postfix on StationComponent.SetPCState: pcPool.requiredEnergy; power path retired in v0.11.0])";
             }
             catch (Exception)
             {
@@ -189,7 +189,7 @@ namespace DSPQualitySystem.Patches
                 _debugLogged = _debugLogged + 1;
                 ManualLogSource log = Plugin.Log;
                 if (log != null) log.LogInfo("[QSystem][charge] cap eid=" + entityId + " level=" + level + " factor=" + factor.ToString("F2")
-                    + "x energyPerTick=" + before + "->" + after + " requiredEnergy=" + requiredBefore + "->" + after);
+                    + "x energyPerTick=" + before + " requiredEnergy=" + requiredBefore + "->" + after);
             }
             catch (Exception)
             {
