@@ -316,7 +316,7 @@ namespace DSPQualitySystem.Diag
                         if (level < 0) level = 0;
                         if (level > 10) level = 10;
                         hist[level]++;
-                        nonZeroEntities++;
+                        if (level > 0) nonZeroEntities++;
                     }
                 }
                 var sb = new System.Text.StringBuilder();
