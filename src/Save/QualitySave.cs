@@ -320,6 +320,10 @@ namespace DSPQualitySystem.Save
             sorterCount = 0;
             bool firstPlanet = true;
 
+            // Rules and recycler points may sit on a planet with no quality table yet; give it one so they are written.
+            foreach (int id in QualityData.PlanetIdsWithRules()) QualityData.GetOrCreate(id);
+            foreach (int id in QualityData.PlanetIdsWithRecyclers()) QualityData.GetOrCreate(id);
+
             foreach (KeyValuePair<int, PlanetQuality> kv in QualityData.planets)
             {
                 PlanetQuality pq = kv.Value;

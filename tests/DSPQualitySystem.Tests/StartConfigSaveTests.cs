@@ -187,6 +187,22 @@ namespace DSPQualitySystem.Tests
             Assert.DoesNotContain("startup report", log); // the report runs once per process, not per game
         }
 
+        [Fact]
+        public void Rules_and_recycler_points_on_a_planet_without_building_quality_survive_the_save()
+        {
+            host.NewGame();
+            int sorter = Place(2011), coater = Place(2314);
+            host.Frames(10);
+            Filters("SetSorterMin", Planet, sorter, 6);
+            QualityData.AddRecyclerPoints(Planet, coater, 9);
+            string name = SaveName("rules-only");
+            Assert.True(GameSave.SaveCurrentGame(name));
+            host.NewGame();
+            Assert.True(GameSave.LoadCurrentGame(name));
+            Assert.Equal(6, Filters("GetSorterMin", Planet, sorter));
+            Assert.Equal(9, QualityData.GetRecyclerState(Planet, coater).Points);
+        }
+
         [Theory]
         [InlineData("vanilla", "no embedded quality trailer ('{0}'): no trailer (end of stream), vanilla save")]
         [InlineData("name", "embedded quality trailer ('{0}') -> ignored: gameName mismatch: file='{1}' expected='{0}'")]
