@@ -322,25 +322,30 @@ namespace DSPQualitySystem.Patches
                 if (pick < 0) { return true; }
 
                 int need = count;
-                int taken;
-                int takenInc;
-                if (grids[pick].count > need)
+                int taken = 0;
+                int takenInc = 0;
+                // Best grid first, then the next best while the best held fewer than asked.
+                for (int g = pick; g >= 0 && taken < need; g = QualityMath.ChooseBestMatchGrid(ids, sizes, incs, itemId))
                 {
-                    int gCount = grids[pick].count;
-                    int gInc = grids[pick].inc;
-                    takenInc = QualityMath.SplitInc(ref gCount, ref gInc, need);
-                    grids[pick].count = gCount;
-                    grids[pick].inc = gInc;
-                    taken = need;
-                }
-                else
-                {
-                    taken = grids[pick].count;
-                    takenInc = grids[pick].inc;
-                    grids[pick].itemId = grids[pick].filter;
-                    grids[pick].count = 0;
-                    grids[pick].inc = 0;
-                    if (grids[pick].filter == 0) { grids[pick].stackSize = 0; }
+                    if (grids[g].count > need - taken)
+                    {
+                        int gCount = grids[g].count;
+                        int gInc = grids[g].inc;
+                        takenInc += QualityMath.SplitInc(ref gCount, ref gInc, need - taken);
+                        grids[g].count = gCount;
+                        grids[g].inc = gInc;
+                        taken = need;
+                    }
+                    else
+                    {
+                        taken += grids[g].count;
+                        takenInc += grids[g].inc;
+                        grids[g].itemId = grids[g].filter;
+                        grids[g].count = 0;
+                        grids[g].inc = 0;
+                        if (grids[g].filter == 0) { grids[g].stackSize = 0; }
+                    }
+                    sizes[g] = grids[g].count;
                 }
 
                 if (taken <= 0) { return true; }

@@ -166,10 +166,6 @@ namespace DSPQualitySystem.Patches
 
         private static void Accumulate(int prebuildId, int points, int items)
         {
-            if (points <= 0)
-            {
-                return;
-            }
             int p;
             Points.TryGetValue(prebuildId, out p);
             Points[prebuildId] = p + points;
