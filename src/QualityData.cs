@@ -149,14 +149,14 @@ namespace DSPQualitySystem
         }
 
         /// <summary>
-        /// Clears planets, prebuild levels, filters and recycler points.
+        /// Clears planets, prebuild levels and filters, but not recycler points, which
+        /// ClearAllRecyclers clears separately.
         /// </summary>
         public static void ClearAll()
         {
             planets.Clear();
             prebuildInc.Clear();
             ClearAllFilters();
-            ClearAllRecyclers();
             InvalidateCache();
         }
 
