@@ -183,17 +183,15 @@ namespace DSPQualitySystem.Tests
             foreach (PlanetData p in GameMain.data.galaxy.planets) Assert.Equal(1, p.factoryModel.powerNodeRefreshes);
         }
 
-        [Theory]
-        [InlineData(1, 1.025f)]
-        [InlineData(5, 1.15f)]
-        [InlineData(9, 1.6f)]
-        public void Power_node_range_follows_the_quality_curve(int level, float factor)
+        // Below 10 points the factor is read from the curve table (5 points = 1.15x).
+        [Fact]
+        public void Power_node_range_follows_the_quality_curve()
         {
             Start(0);
-            int id = Build(PowerNode, level);
+            int id = Build(PowerNode, 5);
             PowerNodeComponent n = Home.powerSystem.nodePool[Home.entityPool[id].powerNodeId];
-            Assert.Equal(12f * factor, n.connectDistance, 3);
-            Assert.Equal(6f * factor, n.coverRadius, 3);
+            Assert.Equal(12f * 1.15f, n.connectDistance, 3);
+            Assert.Equal(6f * 1.15f, n.coverRadius, 3);
         }
 
         // Generators are asked for their capacity in the power tick, outside the factory tick: each

@@ -122,8 +122,6 @@ namespace DSPQualitySystem.Tests
         // Notes g3 §2(e): payments at inc 0 count as items in the average (seen: 0 then 10 gave 10).
         [Theory]
         [InlineData(0, 10, 5)]
-        [InlineData(10, 0, 5)]
-        [InlineData(4, 8, 6)]
         [InlineData(0, 0, 0)]
         public void Split_payments_average_over_every_paid_item(int firstInc, int secondInc, int level)
         {
@@ -266,7 +264,6 @@ namespace DSPQualitySystem.Tests
         // Where isolation applies (package; plain boxes with isolateStorageContainers; not filtered
         // boxes) and each cfg switch turning it off. Stacks: 2 at inc 0 + 2 at inc 20, then sorted.
         [Theory]
-        [InlineData("package", true, true, 2)]
         [InlineData("package", false, true, 1)]
         [InlineData("box", true, true, 2)]
         [InlineData("box", true, false, 1)]

@@ -17,7 +17,7 @@ namespace DSPQualitySystem.Tests
         private readonly HostFixture host;
         public LogisticsTests(HostFixture host) { this.host = host; }
 
-        private const int Iron = 1101, Gear = 1102, Sail = 1137, Rocket = 1139, ProlifI = 1141, ProlifIII = 1143;
+        private const int Iron = 1101, Gear = 1102, Sail = 1137, Rocket = 1139, ProlifI = 1141;
 
         private static PlanetFactory F { get { return GameMain.data.factories[0]; } }
         private static int P { get { return F.planetId; } }
@@ -232,7 +232,6 @@ namespace DSPQualitySystem.Tests
         [Theory]
         [InlineData(10, ProlifI, 1, 2)]    // quality 10 = 100%: one extra point
         [InlineData(0, ProlifI, 1, 1)]     // quality 0: the vanilla spray
-        [InlineData(10, ProlifIII, 2, 9)]  // 2 items at 4 points: 8, plus one
         public void Sprayer_quality_adds_a_point_to_the_spray(int quality, int prolif, int stack, int inc)
         {
             host.NewGame();

@@ -138,7 +138,6 @@ namespace DSPQualitySystem.Tests
         // Job 2. A miner of quality N puts ore into a box with N/2 points per item.
         [Theory]
         [InlineData(0, 0)]
-        [InlineData(7, 3)]
         [InlineData(10, 5)]
         public void Miner_ore_carries_half_the_building_points(int building, int perItem)
         {

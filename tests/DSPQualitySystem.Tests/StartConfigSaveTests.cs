@@ -88,6 +88,8 @@ namespace DSPQualitySystem.Tests
             Assert.Equal(QualityConfigText.PlayerKeys.OrderBy(k => k), values.Keys.OrderBy(k => k));
             Assert.Equal("true", values["speedBonus"]);
             Assert.Contains("[QSystem][speed] speed bonus armed", first);
+            Assert.Contains("[QSystem][orbitalring] NOT ARMED", first);   // the ring mod is not beside the host
+            Assert.Contains("[QSystem] === startup report complete ===", first);
 
             string text = File.ReadAllText(cfg).Replace("speedBonus = true", "speedBonus = false")
                 .Replace("itemQualityBadgeStyle = number", "itemQualityBadgeStyle = dot");

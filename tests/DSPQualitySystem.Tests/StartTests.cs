@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -36,29 +34,6 @@ namespace DSPQualitySystem.Tests
             Assert.Single(lines, l => l.Contains("[QSystem] === startup report complete ==="));
             Assert.Contains(lines, l => l.Contains("[QSystem][audit] items="));
             Assert.DoesNotContain(lines, l => l.Contains(" failed") || l.Contains("Exception"));
-        }
-
-        [Fact]
-        public void Start_command_without_the_ring_mod_leaves_its_compat_unarmed()
-        {
-            string config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-            string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../../stubs/GameHost/bin", config, "net48/GameHost.exe"));
-            string work = Path.Combine(host.Root, "start-command");
-            Directory.CreateDirectory(work);
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --frames 40")
-            {
-                WorkingDirectory = work, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-            };
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-                Assert.Contains("[QSystem][orbitalring] NOT ARMED", output);
-                Assert.Contains("[QSystem] === startup report complete ===", output);
-                Assert.True(File.Exists(Path.Combine(work, "BepInEx/config/dsp.qualitysystem.cfg")));
-            }
         }
     }
 }

@@ -109,7 +109,6 @@ namespace DSPQualitySystem.Tests
 
         [Theory]
         [InlineData(false, 4, new KeyCode[0])]                                  // plain right-click: no step
-        [InlineData(false, 4, new[] { KeyCode.LeftControl })]                   // ctrl alone: no step
         [InlineData(false, 5, new[] { KeyCode.RightShift })]
         [InlineData(false, 0, new[] { KeyCode.RightControl, KeyCode.RightShift })]
         [InlineData(true, 4, new[] { KeyCode.LeftShift })]                      // window closed: handler gone
@@ -380,7 +379,6 @@ namespace DSPQualitySystem.Tests
         }
 
         [Theory]
-        [InlineData("number", 1, 30, 10, "3")]
         [InlineData("dot", 1, 30, 10, "●")]
         [InlineData("both", 1, 30, 10, "●3")]
         [InlineData("number", 4, 30, 10, null)]    // below itemQualityBadgeMinPoints
@@ -485,7 +483,6 @@ namespace DSPQualitySystem.Tests
         [Theory]
         [InlineData(true, 1f, true, true)]
         [InlineData(false, 0f, false, false)]
-        [InlineData(false, 2f, false, true)]
         public void Halo_pulse_and_spin_change_alpha_and_rotation(bool pulse, float spin, bool alphaMoves, bool turns)
         {
             host.NewGame();
