@@ -9,7 +9,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
 
         static Paths() { SetRoot(Directory.GetCurrentDirectory()); }
 
@@ -18,7 +17,6 @@ namespace BepInEx
             GameRootPath = Path.GetFullPath(gameRoot);
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
         }
     }
 }

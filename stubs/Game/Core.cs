@@ -53,8 +53,6 @@ public class ProtoSet<T> : UnityEngine.Object where T : Proto
         int i;
         return indices.TryGetValue(id, out i) ? dataArray[i] : null;
     }
-
-    public bool Exist(int id) { return indices.ContainsKey(id); }
 }
 
 public class ItemProtoSet : ProtoSet<ItemProto> { }

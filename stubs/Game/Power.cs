@@ -19,7 +19,6 @@ public struct PowerGeneratorComponent
     public int fuelInc;
     public long fuelHeat;         // energy per fuel item
     public long fuelEnergy;       // energy left from burnt fuel
-    public long generated;        // total energy delivered
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public long EnergyCap_Fuel()
@@ -59,7 +58,6 @@ public struct PowerGeneratorComponent
     // Delivers energy; a fuel generator burns fuel items for it.
     public void Generate(long energy)
     {
-        generated += energy;
         if (wind || photovoltaic || gamma || geothermal) return;
         fuelEnergy -= energy;
         while (fuelEnergy <= 0 && fuelCount > 0)

@@ -213,12 +213,10 @@ public class UISplitterWindow : ManualBehaviour
     public CargoTraffic traffic;
     public PlanetFactory factory;
     public Text titleText;
-    public RectTransform windowTrans;
     private int pickSlot;
 
     protected override void _OnCreate()
     {
-        windowTrans = transform as RectTransform;
         titleText = UIRoot.NewChild<Text>(transform, "title-text");
     }
 

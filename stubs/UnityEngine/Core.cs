@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's object model (namespace UnityEngine): Object, GameObject, Component, Behaviour,
-// MonoBehaviour, ScriptableObject, Transform, RectTransform, HideFlags, SerializeField, RequireComponent.
+// MonoBehaviour, Transform, RectTransform, SerializeField, RequireComponent.
 // Plain working replacement written from the plugin's use; not the engine's code.
 using System;
 using System.Collections;
@@ -9,32 +9,14 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
+        internal readonly Type required;
+        public RequireComponent(Type requiredComponent) { required = requiredComponent; }
     }
 
     // Calls the engine's message methods (Awake, Start, Update, ...) by reflection, any visibility,
@@ -122,10 +104,6 @@ namespace UnityEngine
         internal virtual string GetName() { return m_Name; }
         internal virtual void SetName(string value) { m_Name = value; }
 
-        public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() { return m_InstanceID; }
-
         private static bool IsNull(Object o) { return (object)o == null || o.m_Destroyed; }
 
         public static bool operator ==(Object x, Object y)
@@ -137,8 +115,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) { return !(x == y); }
-
-        public static implicit operator bool(Object exists) { return !IsNull(exists); }
 
         public override bool Equals(object other)
         {
@@ -153,46 +129,23 @@ namespace UnityEngine
 
         // ---- Instantiate ----
 
-        public static Object Instantiate(Object original) { return CloneObject(original, null, false); }
-        public static Object Instantiate(Object original, Transform parent) { return CloneObject(original, parent, false); }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return CloneObject(original, parent, instantiateInWorldSpace); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Instantiate(original, position, rotation, null); }
+        // Copies a component's whole game object (or a game object) with its children; the copy goes under parent.
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)CloneObject(original, parent); }
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
+        private static Object CloneObject(Object original, Transform parent)
         {
-            Object clone = CloneObject(original, parent, false);
-            Transform t = clone is GameObject ? ((GameObject)clone).transform : (clone is Component ? ((Component)clone).transform : null);
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return clone;
-        }
-
-        public static T Instantiate<T>(T original) where T : Object { return (T)CloneObject(original, null, false); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)CloneObject(original, parent, false); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)CloneObject(original, parent, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation, null); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
-
-        private static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
-        {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject go = original as GameObject;
             Component comp = original as Component;
-            if (go == null && comp == null)
-            {
-                Object copy = original.CloneRaw();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            if (IsNull(original) || (go == null && comp == null)) throw new ArgumentException("Instantiate: not a live game object or component.");
 
             GameObject source = go ?? comp.gameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(new RefEq());
             GameObject clone = CloneTree(source, map);
-            clone.name = source.name + "(Clone)";
             foreach (KeyValuePair<Object, Object> pair in map)
             {
                 if (pair.Value is Component) RemapFields((Component)pair.Value, map);
             }
-            if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
+            if (parent != null) clone.transform.SetParent(parent, false);
             foreach (KeyValuePair<Object, Object> pair in map)
             {
                 if (pair.Value is MonoBehaviour) Messages.Send(pair.Value, "Awake");
@@ -278,9 +231,6 @@ namespace UnityEngine
         // ---- Destroy ----
 
         public static void Destroy(Object obj) { DestroyInternal(obj); }
-        public static void Destroy(Object obj, float t) { DestroyInternal(obj); }
-        public static void DestroyImmediate(Object obj) { DestroyInternal(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { DestroyInternal(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
         private static void DestroyInternal(Object obj)
@@ -291,60 +241,13 @@ namespace UnityEngine
             Component c = obj as Component;
             if (c != null)
             {
-                if (c is Transform) { Debug.LogError("Can't destroy Transform component of '" + c.name + "'."); return; }
+                if (c is Transform) { Debug.LogError("Destroy: a transform goes only with its game object (" + c.name + ")"); return; }
                 if (c.m_GameObject != null) c.m_GameObject.ComponentList.Remove(c);
                 if (c is MonoBehaviour) Messages.Send(c, "OnDestroy");
                 c.MarkDestroyed();
                 return;
             }
             obj.MarkDestroyed();
-        }
-
-        // ---- Find ----
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            List<T> result = new List<T>();
-            foreach (Object o in FindObjectsOfType(typeof(T))) result.Add((T)o);
-            return result.ToArray();
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            Object[] all = FindObjectsOfType(type);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        // Live objects of the type; components and game objects only when active in the hierarchy.
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            List<Object> result = new List<Object>();
-            foreach (Object o in LiveSnapshot())
-            {
-                if (!type.IsInstanceOfType(o)) continue;
-                GameObject go = o is GameObject ? (GameObject)o : (o is Component ? ((Component)o).m_GameObject : null);
-                if ((o is GameObject || o is Component) && (go == null || !go.activeInHierarchy)) continue;
-                result.Add(o);
-            }
-            return result.ToArray();
-        }
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Messages.Send(so, "Awake");
-            return so;
         }
     }
 
@@ -354,8 +257,6 @@ namespace UnityEngine
         private Transform m_Transform;
         private bool m_ActiveSelf = true;
         private string m_GoName;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, true) { }
 
@@ -368,7 +269,6 @@ namespace UnityEngine
         internal GameObject(string name, bool withTransform)
         {
             m_GoName = name;
-            tag = "Untagged";
             if (withTransform)
             {
                 m_Transform = new Transform();
@@ -383,7 +283,6 @@ namespace UnityEngine
         internal override void SetName(string value) { m_GoName = value; }
 
         public Transform transform { get { return m_Transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; }
         public bool activeSelf { get { return m_ActiveSelf; } }
@@ -407,7 +306,6 @@ namespace UnityEngine
             m_ActiveSelf = source.m_ActiveSelf;
             layer = source.layer;
             tag = source.tag;
-            hideFlags = source.hideFlags;
         }
 
         internal void AttachRaw(Component c)
@@ -437,10 +335,7 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type t in new Type[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
-                }
+                if (GetComponent(req.required) == null) AddComponent(req.required);
             }
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
@@ -471,32 +366,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            List<T> result = new List<T>();
-            foreach (Component c in m_Components) if (c is T) result.Add((T)(object)c);
-            return result.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default(T);
-        }
-
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<Component> result = new List<Component>();
-            CollectInChildren(type, includeInactive, result);
-            return result.Count > 0 ? result[0] : null;
-        }
-
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<Component> found = new List<Component>();
@@ -506,30 +375,11 @@ namespace UnityEngine
             return result;
         }
 
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            List<Component> result = new List<Component>();
-            CollectInChildren(type, includeInactive, result);
-            return result.ToArray();
-        }
-
         private void CollectInChildren(Type type, bool includeInactive, List<Component> result)
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in m_Components) if (type.IsInstanceOfType(c)) result.Add(c);
             for (int i = 0; i < m_Transform.childCount; i++) m_Transform.GetChild(i).gameObject.CollectInChildren(type, includeInactive, result);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = m_Transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default(T);
         }
 
         public static GameObject Find(string name)
@@ -562,27 +412,13 @@ namespace UnityEngine
         public GameObject gameObject { get { return m_GameObject; } }
         public Transform transform { get { return m_GameObject != null ? m_GameObject.transform : null; } }
 
-        public string tag
-        {
-            get { return m_GameObject != null ? m_GameObject.tag : null; }
-            set { if (m_GameObject != null) m_GameObject.tag = value; }
-        }
-
         internal override string GetName() { return m_GameObject != null ? m_GameObject.name : base.GetName(); }
         internal override void SetName(string value) { if (m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
 
         public bool CompareTag(string tag) { return m_GameObject != null && m_GameObject.CompareTag(tag); }
 
         public T GetComponent<T>() { return m_GameObject != null ? m_GameObject.GetComponent<T>() : default(T); }
-        public Component GetComponent(Type type) { return m_GameObject != null ? m_GameObject.GetComponent(type) : null; }
-        public T[] GetComponents<T>() { return m_GameObject != null ? m_GameObject.GetComponents<T>() : new T[0]; }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return m_GameObject != null ? m_GameObject.GetComponentInChildren<T>(includeInactive) : default(T); }
-        public Component GetComponentInChildren(Type t) { return m_GameObject != null ? m_GameObject.GetComponentInChildren(t) : null; }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_GameObject != null ? m_GameObject.GetComponentsInChildren<T>(includeInactive) : new T[0]; }
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) { return m_GameObject != null ? m_GameObject.GetComponentsInChildren(t, includeInactive) : new Component[0]; }
-        public T GetComponentInParent<T>() { return m_GameObject != null ? m_GameObject.GetComponentInParent<T>() : default(T); }
     }
 
     public class Behaviour : Component
@@ -598,7 +434,7 @@ namespace UnityEngine
         internal bool m_Started;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform m_Parent;
         private List<Transform> m_Children = new List<Transform>();
@@ -633,12 +469,9 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
         public int childCount { get { return m_Children.Count; } }
 
         public Transform GetChild(int index) { return m_Children[index]; }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -661,12 +494,6 @@ namespace UnityEngine
             }
         }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true;
-            return false;
-        }
-
         public Transform Find(string n)
         {
             Transform t = this;
@@ -680,8 +507,6 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() { return m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0; }
-
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
@@ -690,13 +515,8 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
-        public IEnumerator GetEnumerator() { return new List<Transform>(m_Children).GetEnumerator(); }
-
-        public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
-        public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value; } }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
 
         public Vector3 position
@@ -713,10 +533,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale { get { return m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale); } }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-
         public Vector3 TransformPoint(Vector3 position)
         {
             Vector3 p = m_LocalRotation * Vector3.Scale(m_LocalScale, position) + m_LocalPosition;
@@ -729,9 +545,6 @@ namespace UnityEngine
             p = Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition);
             return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
 
         private static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
     }

@@ -11,7 +11,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.time += Time.deltaTime;
-            Time.unscaledTime += Time.deltaTime;
 
             List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
             foreach (Object o in Object.LiveSnapshot())
