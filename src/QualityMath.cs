@@ -251,7 +251,8 @@ namespace DSPQualitySystem
 		}
 
 		/// <summary>Take up to count items off a pool average at poolInc/poolCount clamped
-		/// to 0..maxLevel; a level below minPerItem takes nothing. Returns level * taken.</summary>
+		/// to 0..maxLevel; the items leave the pool whatever their level. Returns level * taken,
+		/// or 0 when the level is below minPerItem.</summary>
 		public static int TakeStackAbove(int poolInc, int poolCount, int count, int minPerItem, int maxLevel, out int remainingPoints, out int remainingCount)
 		{
 			remainingPoints = poolInc;
@@ -261,10 +262,9 @@ namespace DSPQualitySystem
 			int level = poolInc / poolCount;
 			if (level < 0) level = 0;
 			else if (level > maxLevel) level = maxLevel;
-			if (level < minPerItem) return 0;
 			remainingPoints = poolInc - level * n;
 			remainingCount = poolCount - n;
-			return level * n;
+			return level < minPerItem ? 0 : level * n;
 		}
 
 		/// <summary>Clamp an integer INC level into 0..maxLevel.</summary>

@@ -23,12 +23,12 @@ namespace DSPQualitySystem.Tests
         }
 
         [Fact]
-        public void TakeStackAboveBelowMinimumLeavesThePool()
+        public void TakeStackAboveBelowMinimumBringsNoPointsButTheItemsLeaveThePool()
         {
             int rp, rc;
             Assert.Equal(0, QualityMath.TakeStackAbove(30, 10, 5, 4, 10, out rp, out rc));
-            Assert.Equal(30, rp);
-            Assert.Equal(10, rc);
+            Assert.Equal(15, rp);
+            Assert.Equal(5, rc);
         }
 
         [Fact]

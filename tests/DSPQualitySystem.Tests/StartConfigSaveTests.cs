@@ -384,7 +384,26 @@ namespace DSPQualitySystem.Tests
                 int count = elevator ? ring.GetElevatorStorage(0)[0].count : ring.orbitalRingStorage.storageItem.Values.Single()[0];
                 Assert.Equal(2, count);
                 Assert.Equal(expected, moved);
-                Assert.Equal(poolBefore - expected, QualityData.GetPoolInc(Planet, eid));
+                Assert.Equal(poolBefore - 2 * incPerItem, QualityData.GetPoolInc(Planet, eid));   // moved items leave the pool at any level
+            }
+            finally { OrbitalStationManager.Instance.GetPlanetOrbitalRingData(Planet).Rings.Remove(ring); }
+        }
+
+        // Ingots moved below the smelting minimum leave the pool, so later ingots keep their own points.
+        [Fact]
+        public void Ring_products_moved_below_the_smelting_minimum_leave_the_pool()
+        {
+            EquatorRing ring; int aid;
+            RunRingMaker(2302, 1, 2, false, out ring, out aid);
+            try
+            {
+                AssemblerComponent[] pool = Factory.factorySystem.assemblerPool;
+                OrbitalRingStorageCalculate.ShareStorageForOrbitalAssembler(ref pool[aid], Factory.factorySystem);
+                pool[aid].served[0] = 2;
+                pool[aid].incServed[0] = 16;
+                host.Frames(4 * LDB.recipes.Select(1).TimeSpend + 10);
+                OrbitalRingStorageCalculate.ShareStorageForOrbitalAssembler(ref pool[aid], Factory.factorySystem);
+                Assert.Equal(new[] { 4, 16 }, ring.orbitalRingStorage.storageItem[1101]);
             }
             finally { OrbitalStationManager.Instance.GetPlanetOrbitalRingData(Planet).Rings.Remove(ring); }
         }
