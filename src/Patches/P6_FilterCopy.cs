@@ -116,9 +116,10 @@ namespace DSPQualitySystem.Patches
 
                 MethodInfo createPrebuilds = AccessTools.Method(typeof(BuildTool_BlueprintPaste), "CreatePrebuilds", Type.EmptyTypes);
                 MethodInfo pastePrebuildsPrefix = AccessTools.Method(typeof(P6_FilterCopy), "PastePrebuildsPrefix");
-                if (createPrebuilds != null && pastePrebuildsPrefix != null)
+                MethodInfo pastePrebuildsPostfix = AccessTools.Method(typeof(P6_FilterCopy), "PastePrebuildsPostfix");
+                if (createPrebuilds != null && pastePrebuildsPrefix != null && pastePrebuildsPostfix != null)
                 {
-                    harmony.Patch(createPrebuilds, new HarmonyMethod(pastePrebuildsPrefix));
+                    harmony.Patch(createPrebuilds, new HarmonyMethod(pastePrebuildsPrefix), new HarmonyMethod(pastePrebuildsPostfix));
                     patched++;
                 }
 
@@ -299,6 +300,9 @@ namespace DSPQualitySystem.Patches
             }
             catch (Exception ex) { P5Common.WarnOnce("filtercopy.paste-stage", ex.ToString()); }
         }
+
+        // Blocks that no prebuild of this paste took are dropped, so no later prebuild takes them.
+        private static void PastePrebuildsPostfix() { _bpQueue.Clear(); }
 
         private static void AddPrebuildPostfix(PrebuildData prebuild, ref int __result)
         {

@@ -251,6 +251,17 @@ namespace DSPQualitySystem.Tests
 
             F.CopyBuildingSetting(s3);   // the clipboard now holds another minimum
             Assert.Equal(4, SorterMin(PasteBlueprint(bp)));
+
+            // the box's block was taken by no prebuild of that paste: a later hand-built Mk.I gets none
+            Player player = GameMain.mainPlayer;
+            BuildTool_Click click = player.controller.actionBuild.clickTool;
+            player.SetHandItems(SorterMk1, 1, -1);
+            click.buildPreviews.Clear();
+            click.buildPreviews.Add(new BuildPreview { item = LDB.items.Select(SorterMk1), lpos = new Vector3(30f, 0f, 0f) });
+            click.CreatePrebuilds();
+            F.BuildFinally(player, -click.buildPreviews[0].objId, true, false);
+            Assert.Equal(SorterMk1, F.entityPool[F.entityCursor - 1].protoId);
+            Assert.Equal(0, SorterMin(F.entityCursor - 1));
         }
 
         // Pastes through the blueprint tool, then each prebuild is finished as construction does;
