@@ -110,6 +110,8 @@ namespace DSPQualitySystem.Patches
                     sprays = QualityData.TakeRecyclerPoints(planetId, __instance.entityId,
                         sprays * QualityRecyclerMath.PointsPerSpray) / QualityRecyclerMath.PointsPerSpray;
                     __instance.incCount += sprays;
+                    // Recycled sprays carry 1 point when no proliferator has set a level yet.
+                    if (__instance.incAbility <= 0) __instance.incAbility = 1;
                 }
                 _packs++;
                 _points += points;

@@ -267,6 +267,20 @@ namespace DSPQualitySystem.Tests
             Assert.Equal(0, QualityData.GetRecyclerState(P, e).Points);
         }
 
+        // A coater that never had proliferator: the 8-point pack funds 2 sprays of 1 point, and they spray.
+        [Fact]
+        public void Recycler_sprays_in_a_fresh_coater_spray_the_cargo_belt()
+        {
+            host.NewGame();
+            int e, belt, supply;
+            Coater(0, out e, out belt, out supply);
+            Assert.True(Traffic.TryInsertItem(supply, 19, Gear, 1, 8));
+            host.Frames(2);
+            Assert.True(Traffic.TryInsertItem(belt, -15, Iron, 2, 0));
+            host.Frames(20);
+            Assert.Equal(new List<int> { 1 }, Points(belt));
+        }
+
         // A coater loaded with 588 sprays has room for 12 more; a 0-point pack is not harvested.
         [Theory]
         [InlineData(49, 4, 60, 600, 12, true)]   // 60 points = 15 sprays, 12 fit; 12 points stay
