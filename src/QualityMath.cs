@@ -481,13 +481,15 @@ namespace DSPQualitySystem
 			return ChargeCapFrom(energyPerTick, energy, energyMax, buildingInc, false, percentPerPoint, maxBonusPercent);
 		}
 
-		/// <summary>Boosted per-tick charge cap, or 0 when no boost applies.</summary>
+		/// <summary>Boosted per-tick charge cap, at most the room left (energyMax - energy),
+		/// or 0 when no boost applies.</summary>
 		public static long ChargeCapFrom(long energyPerTick, long energy, long energyMax, int buildingInc, bool curve, float percentPerPoint, float maxBonusPercent)
 		{
 			if (energyPerTick <= 0 || energyMax <= 0 || energy >= energyMax - 1) return 0;
 			float factor = SpeedFactorFor(buildingInc, curve, percentPerPoint, maxBonusPercent);
 			if (factor <= 1f || float.IsNaN(factor) || float.IsInfinity(factor)) return 0;
 			long cap = (long)((double)energyPerTick * factor);
+			if (cap > energyMax - energy) cap = energyMax - energy;
 			if (cap <= energyPerTick) return 0;
 			return cap;
 		}

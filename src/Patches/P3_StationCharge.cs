@@ -9,7 +9,8 @@ namespace DSPQualitySystem.Patches
     {
 
         // Postfix on StationComponent.SetPCState: raises the station's pcPool slot requiredEnergy
-        // to the quality charge cap. Only raises the cap, never lowers it.
+        // to the quality charge cap, at most the room left in the station. Only raises the cap,
+        // never lowers it.
 
         // Set to true one time when Apply has been registered, read by describe for use.
         private static bool _armed = false;
@@ -105,8 +106,9 @@ namespace DSPQualitySystem.Patches
         // ========================= Postfix =========================
         //
         // The cap is computed by QualityMath.ChargeCapFrom from the station's current energyPerTick,
-        // energy, energyMax and quality level, and written to pcPool[pcId].requiredEnergy only
-        // (energyPerTick is the player's set rate and the next call's base).
+        // energy, energyMax and quality level, never past the room left (energyMax - energy), and
+        // written to pcPool[pcId].requiredEnergy only (energyPerTick is the player's set rate and
+        // the next call's base).
         private static void StationChargeCapPostfix(ref StationComponent __instance, PowerConsumerComponent[] pcPool)
         {
             if (QualityConfig.ChargeBonus == null || !QualityConfig.ChargeBonus.Value) return;

@@ -105,6 +105,18 @@ namespace DSPQualitySystem.Tests
             Assert.Equal(20000L, Home.transport.stationPool[t[0].stationId].energyPerTick);
         }
 
+        // A level-4 station with 10,000 of room left asks the grid for that room, as the game does.
+        [Fact]
+        public void Station_charge_request_never_passes_the_room_left()
+        {
+            Start();
+            StationComponent s = Home.transport.stationPool[Home.entityPool[Build(Station, 4)].stationId];
+            s.energy = s.energyMax - 10000;
+            host.Frames(1);
+            Assert.Equal(10000L, Home.powerSystem.consumerPool[s.pcId].requiredEnergy);
+            Assert.Equal(s.energyMax, s.energy);
+        }
+
         [Fact]
         public void Lab_of_quality_10_researches_twice_as_fast()
         {
