@@ -10,7 +10,7 @@ namespace DSPQualitySystem
         public static int[] Append(int[] parameters, int inc)
         {
             if (inc < 0) inc = 0;
-            if (inc == 0) return parameters;
+            if (inc == 0 && (parameters == null || parameters.Length < 2 || parameters[parameters.Length - 2] != Magic)) return parameters;
             if (parameters == null) parameters = new int[0];
             int n = parameters.Length;
             if (n >= MaxParamCount) return null;

@@ -483,8 +483,8 @@ namespace DSPQualitySystem
                 if (planetId < 0)
                     return traffic.TryInsertItemAtHead(beltId, productId, 1, 0);
 
+                took = GetPoolCount(planetId, entityId) > 0;
                 tookInc = TakeOneProductInc(planetId, entityId);
-                took = tookInc > 0;
 
                 bool inserted = traffic.TryInsertItemAtHead(beltId, productId, 1, (byte)tookInc);
                 if (!inserted && took)
@@ -576,7 +576,7 @@ namespace DSPQualitySystem
             {
                 for (int i = 0; i < size && remaining > 0; i++)
                 {
-                    if (grids[i].itemId == 0)
+                    if (grids[i].itemId == 0 && (grids[i].filter == 0 || grids[i].filter == itemId))
                     {
                         if (stackSize == 0) stackSize = StackSizeOf(itemId);
                         grids[i].itemId = itemId;

@@ -669,11 +669,11 @@ namespace DSPQualitySystem
                 planetId = factory.planetId;
                 if (planetId < 0)
                     return traffic.TryInsertItemAtHead(beltId, productId, 1, 0);
+                taken = GetPoolCount(planetId, entityId) > 0;
                 inc = TakeOneProductInc(planetId, entityId);
-                taken = inc > 0;
                 // The level taken from the pool is carried on the belt item. If the insert fails,
-                // a positive level goes back into the pool as one product, so a full belt loses no
-                // quality.
+                // the product taken goes back into the pool with its level, level 0 too, so a full
+                // belt loses no quality and no product.
                 bool inserted = traffic.TryInsertItemAtHead(beltId, productId, 1, (byte)inc);
                 if (!inserted && taken) AddPool(planetId, entityId, inc, 1);
                 return inserted;
@@ -775,10 +775,11 @@ namespace DSPQualitySystem
             {
                 for (int i = 0; i < size && remaining > 0; i++)
                 {
-                    if (grids[i].itemId == 0)
+                    if (grids[i].itemId == 0 && (grids[i].filter == 0 || grids[i].filter == itemId))
                     {
                         // The stack size is looked up only when no earlier grid has set it. A grid
-                        // with a filter keeps its own stackSize, but it still gets this itemId.
+                        // filtered to this item keeps its own stackSize; one filtered to another
+                        // item is left empty.
                         if (stackSize == 0) stackSize = StackSizeOf(itemId);
                         grids[i].itemId = itemId;
                         if (grids[i].filter == 0) grids[i].stackSize = stackSize;

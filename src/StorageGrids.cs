@@ -22,8 +22,8 @@ namespace DSPQualitySystem {
         private const int DirtyBudget = 128;
         private const int SweepBudget = 2048;
         private const int CollapseBudget = 8;
-        private const int CellCeiling = 8192;
         private static int collapseTick;
+        private static int collapseCursor;
         private static int expandedLogs;
         private static int shaveLogs;
         private static int sweepContainers;
@@ -252,16 +252,17 @@ namespace DSPQualitySystem {
                 + " points=" + points + " base=" + baseGrids + " extra=" + extra + " total=" + total);
         }
 
-        // Only currently-expanded containers are candidates; checking a few of them every 30 ticks
-        // keeps the cost low.
+        // Only currently-expanded containers are candidates; checking a few of them every 30 ticks,
+        // from where the last check stopped, keeps the cost low.
         private static void CollapseStep() {
             if (expanded.Count == 0) {
                 return;
             }
             List<long> candidates = new List<long>(expanded);
+            int start = collapseCursor % candidates.Count;
             int attempts = 0;
             for (int i = 0; i < candidates.Count && attempts < CollapseBudget; i++) {
-                long key = candidates[i];
+                long key = candidates[(start + i) % candidates.Count];
                 int planetId = (int)(key >> 32);
                 int entityId = (int)(key & 0xFFFFFFFFL);
                 attempts++;
@@ -269,6 +270,7 @@ namespace DSPQualitySystem {
                     Apply(planetId, entityId);
                 }
             }
+            collapseCursor = start + attempts;
         }
 
         private static bool CanCollapse(int planetId, int entityId) {
@@ -413,7 +415,7 @@ namespace DSPQualitySystem {
                     rec.baseGrids = baseGrids;
                     StorageComponent.GRID[] grids = storage.grids;
                     int end = storage.size < grids.Length ? storage.size : grids.Length;
-                    for (int g = baseGrids; g < end && cellsTotal < CellCeiling; g++) {
+                    for (int g = baseGrids; g < end; g++) {
                         if (grids[g].itemId > 0 || grids[g].count > 0) {
                             OverflowCell cell = new OverflowCell();
                             cell.grid = g;
@@ -613,8 +615,15 @@ namespace DSPQualitySystem {
             int placed = 0;
             for (int i = 0; i < cells.Count; i++) {
                 OverflowCell cell = cells[i];
+                if (cell.grid >= storage.size) {
+                    // Points dropped since save, or cfg changed: the container grows to keep the
+                    // items, and Apply shrinks it once that overflow is empty.
+                    storage.SetSize(cell.grid + 1);
+                    grids = storage.grids;
+                    expanded.Add(Key(planetId, entityId));
+                }
                 if (cell.grid < 0 || cell.grid >= storage.size || cell.grid >= grids.Length) {
-                    continue;   // cannot fit any more (points dropped since save, or cfg changed)
+                    continue;
                 }
                 grids[cell.grid].itemId = cell.itemId;
                 grids[cell.grid].filter = cell.filter;

@@ -292,8 +292,8 @@ namespace DSPQualitySystem.Patches
         }
 
         /// <summary>
-        /// Usable only when the id is in range, the slot still records this id, it is not destroyed
-        /// and it needs no more items.
+        /// Usable only when the id is in range, the slot still records this id and it is not
+        /// destroyed; a prebuild still waiting for items stays, as the drones bring them.
         /// </summary>
         private static bool IsUsablePrebuild(PrebuildData[] pool, int id)
         {
@@ -302,7 +302,7 @@ namespace DSPQualitySystem.Patches
                 return false;
             }
             PrebuildData pb = pool[id];
-            return pb.id == id && !pb.isDestroyed && pb.itemRequired == 0;
+            return pb.id == id && !pb.isDestroyed;
         }
 
         /// <summary>

@@ -85,6 +85,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 harmony.Patch(target, null, null, new HarmonyMethod(transpiler));
+                if (_reason != null) return;   // the transpiler left the IL unchanged and said why
                 _armed = true;
                 _reason = null;
                 if (Plugin.Log != null) Plugin.Log.LogInfo("[QSystem][dismantle] patch registered: PlayerAction_Build.DoDismantleObject anchor ok (inc argument now comes from building quality)");

@@ -11,8 +11,8 @@ namespace DSPQualitySystem.Patches
     // Patches CargoTraffic.UpdateSplitter / UpdateSplitterAsync with a prefix:
     // when the splitter has a quality rule, the cargo at each input belt end
     // is moved onto the first admitted output port; cargo without a quality
-    // route uses the plain (rule-free) ports. Splitters without a rule run
-    // the native update untouched.
+    // route uses the plain (rule-free) ports. Splitters without a rule, and
+    // splitters with a storage on top, run the native update untouched.
     // ------------------------------------------------------------------
     internal static class P5_SplitterFilter
     {
@@ -195,8 +195,8 @@ namespace DSPQualitySystem.Patches
         // Per-port quality routing, else native splitter update.
         //
         // Returns false = skip the original body when the splitter has a rule.
-        // Splitters without a rule, and any failure, return true so the
-        // original runs untouched.
+        // Splitters without a rule or with a top storage, and any failure,
+        // return true so the original runs untouched.
         // ------------------------------------------------------------------
         private static bool UpdatePrefix(CargoTraffic __instance, ref SplitterComponent __0)
         {
@@ -212,6 +212,11 @@ namespace DSPQualitySystem.Patches
                 if (!QualityData.EntityHasSplitterRule(planetId, sp.entityId))
                 {
                     _skipNoRule++; // no quality rule: native update
+                    return true;
+                }
+                if (sp.topId != 0)
+                {
+                    _topStorageSkips++; // the native update fills and drains the top storage
                     return true;
                 }
 

@@ -803,7 +803,7 @@ namespace DSPQualitySystem.Patches
             get { return P5_TenPointHalo.RingTexture; }
         }
 
-        public override void OnPopulateMesh(VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
 

@@ -45,7 +45,7 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() { }
 
         // A quad over the rect in the graphic's color.
-        public virtual void OnPopulateMesh(VertexHelper vh)
+        protected virtual void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             Rect r = rectTransform != null ? rectTransform.rect : Rect.zero;

@@ -136,8 +136,9 @@ namespace DSPQualitySystem.Tests
             Assert.Equal(level, Level(LastEntity()));
         }
 
-        // Job 4: a cached build target that went away (dismantled, or its id reused by an unpaid ghost)
-        // is pruned before the drones launch.
+        // Job 4: a cached build target that went away (dismantled) is pruned before the drones launch.
+        // Once an unpaid ghost has taken its id, it is a live prebuild still waiting for its item, and
+        // the drones launch to it.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -154,9 +155,9 @@ namespace DSPQualitySystem.Tests
             if (reusedByGhost) Assert.Equal(5, Paste(Assembler, 1)[0]);
             long launched = Drones.dronesLaunched;
             host.Frames(1);
-            Assert.Equal(launched, Drones.dronesLaunched);
+            Assert.Equal(launched + (reusedByGhost ? 1 : 0), Drones.dronesLaunched);
             Assert.Equal(0, Drones.buildTargets[0].objectId);
-            Assert.Contains("[QSystem][construction] dropped stale build target group=0 ids=5/0/0/0", host.LogSince(mark));
+            Assert.Equal(!reusedByGhost, host.LogSince(mark).Contains("[QSystem][construction] dropped stale build target group=0 ids=5/0/0/0"));
         }
 
         [Fact]
@@ -263,8 +264,10 @@ namespace DSPQualitySystem.Tests
 
         // Where isolation applies (package; plain boxes with isolateStorageContainers; not filtered
         // boxes) and each cfg switch turning it off. Stacks: 2 at inc 0 + 2 at inc 20, then sorted.
+        // An empty package grid filtered to another item takes none of them.
         [Theory]
         [InlineData("package", false, true, 1)]
+        [InlineData("filtered package", true, true, 1)]
         [InlineData("box", true, true, 2)]
         [InlineData("box", true, false, 1)]
         [InlineData("filtered box", true, true, 1)]
@@ -272,7 +275,8 @@ namespace DSPQualitySystem.Tests
         {
             host.NewGame();
             StorageComponent s = P.package;
-            if (where != "package")
+            if (where == "filtered package") s.grids[0].filter = Ore;
+            else if (where != "package")
             {
                 int e = F.AddEntityDataWithComponents(new EntityData { protoId = Box }, 0);
                 s = F.factoryStorage.storagePool[F.entityPool[e].storageId];

@@ -204,13 +204,22 @@ namespace DSPQualitySystem.Tests
             Assert.Equal(5, Points(b[1]).Count);
         }
 
-        [Fact]
-        public void Splitter_without_rules_runs_vanilla_output_filter()
+        // A splitter with a storage on top keeps the native update, whose top storage the rules would
+        // skip, even with a rule set.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Splitter_without_rules_runs_vanilla_output_filter(bool topStorage)
         {
             host.NewGame();
             int[] b;
             int e = Splitter(out b);
             Traffic.SetSplitterFilter(F.entityPool[e].splitterId, 3, Iron);
+            if (topStorage)
+            {
+                Traffic.splitterPool[F.entityPool[e].splitterId].topId = F.entityPool[Build(2101)].storageId;
+                Rule(e, 1, 0, 2);
+            }
             host.Frames(40);
             Assert.Equal(new List<int> { 0, 3, 6 }, Points(b[3]));
             Assert.Empty(Points(b[1]));

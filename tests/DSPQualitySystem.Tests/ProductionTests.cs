@@ -189,8 +189,10 @@ namespace DSPQualitySystem.Tests
         }
 
         // Job 4a. Fractionator products go out on the output belt at the fluid's level (+1 at quality 10,
-        // no extra upgrade for fractionators), capped at 10.
+        // no extra upgrade for fractionators), capped at 10. While the belt is jammed the pool keeps one
+        // product per product the fractionator holds, level 0 ones too.
         [Theory]
+        [InlineData(0, 0, 0)]
         [InlineData(0, 4, 4)]
         [InlineData(10, 4, 5)]
         [InlineData(10, 10, 10)]
@@ -198,8 +200,10 @@ namespace DSPQualitySystem.Tests
         {
             PlanetFactory f = NewGame();
             int belt0, belt1;
-            Fractionator(f, building, out belt0, out belt1);
+            int id = Fractionator(f, building, out belt0, out belt1);
             Feed(f, belt1, fluid, 30);
+            FractionatorComponent frac = f.factorySystem.fractionatorPool[id];
+            Assert.Equal(frac.productOutputCount, QualityData.GetPoolCount(f.planetId, frac.entityId));
             int[] first = TakeBelt(f, belt0, Deuterium);
             // The belt jammed for most of those frames: the failed inserts gave their level back to
             // the pool, so the buffered products still go out at the rolled level.
