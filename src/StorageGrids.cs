@@ -489,7 +489,7 @@ namespace DSPQualitySystem {
                 }
                 int hole = -1;
                 for (int j = 0; j < limit; j++) {
-                    if (grids[j].itemId <= 0 && grids[j].count <= 0) {
+                    if (grids[j].itemId <= 0 && grids[j].count <= 0 && grids[j].filter == 0) {
                         hole = j;
                         break;
                     }
