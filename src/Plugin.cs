@@ -29,7 +29,7 @@ namespace DSPQualitySystem
                 LogConfig();
                 Log.LogInfo("[QSystem] rule: miner rolls = floor(points/2) (multi-point ore, cap = half); extra upgrade above=" +
                             QualityConfig.ExtraUpgradeAboveClamped + " guaranteed +2 at=" + QualityConfig.DoubleUpgradeAtClamped);
-                P0_Tables.Apply("Awake");
+                QualityTables.Apply("Awake");
             }
             catch (Exception e) { Log.LogError("[QSystem] Awake (config/tables) failed: " + e); }
 
@@ -47,56 +47,56 @@ namespace DSPQualitySystem
                             typeof(Harmony).Assembly.GetName().Version + " patchedMethods=" + n);
                 Log.LogInfo("[QSystem] patched: " + names);
 
-                P3_Speed.Apply(harmony);
-                Log.LogInfo("[QSystem][speed] " + P3_Speed.Describe());
-                P3_StationCharge.Apply(harmony);
-                Log.LogInfo("[QSystem][charge] " + P3_StationCharge.Describe());
-                P3_Dismantle.Apply(harmony);
-                Log.LogInfo("[QSystem][dismantle] " + P3_Dismantle.Describe());
-                P4_Isolation.Apply(harmony);
-                Log.LogInfo("[QSystem][isolation] " + P4_Isolation.Describe());
-                P4_ConsumePriority.Apply(harmony);
-                Log.LogInfo("[QSystem][consume] " + P4_ConsumePriority.Describe());
-                P1_DeferredPay.Apply(harmony);
-                Log.LogInfo("[QSystem][deferred] " + P1_DeferredPay.Describe());
-                P1_ConstructionGuard.Apply(harmony);
-                Log.LogInfo("[QSystem][construction] " + P1_ConstructionGuard.Describe());
-                P5_LabSpeed.Apply(harmony);
-                Log.LogInfo("[QSystem][lab] " + P5_LabSpeed.Describe());
-                P5_TurretFireRate.Apply(harmony);
-                Log.LogInfo("[QSystem][turret] " + P5_TurretFireRate.Describe());
-                P5_PowerGen.Apply(harmony);
-                Log.LogInfo("[QSystem][powergen] " + P5_PowerGen.Describe());
-                P5_PowerRange.Apply(harmony);
-                Log.LogInfo("[QSystem][powerrange] " + P5_PowerRange.Describe());
-                P5_Launcher.Apply(harmony);
-                Log.LogInfo("[QSystem][launcher] " + P5_Launcher.Describe());
-                P5_Sprayer.Apply(harmony);
-                Log.LogInfo("[QSystem][sprayer] " + P5_Sprayer.Describe());
-                P4_StorageGrids.Apply(harmony);
-                Log.LogInfo("[QSystem][storage] " + P4_StorageGrids.Describe());
-                P5_SplitterFilter.Apply(harmony);
-                Log.LogInfo("[QSystem][splitterfilter] " + P5_SplitterFilter.Describe());
-                P5_QualityFilterPicker.Apply(harmony);
-                Log.LogInfo("[QSystem][filterpicker] " + P5_QualityFilterPicker.Describe());
-                P5_SorterFilter.Apply(harmony);
-                Log.LogInfo("[QSystem][sorterfilter] " + P5_SorterFilter.Describe());
-                P5_SorterFilterUi.Apply(harmony);
-                Log.LogInfo("[QSystem][sorterfilter] " + P5_SorterFilterUi.Describe());
-                P6_FilterCopy.Apply(harmony);
-                Log.LogInfo("[QSystem][filtercopy] " + P6_FilterCopy.Describe());
-                P6_ItemQualityBadges.Apply(harmony);
-                Log.LogInfo("[QSystem][badges] " + P6_ItemQualityBadges.Describe());
-                P6_SprayCount.Apply(harmony);
-                Log.LogInfo("[QSystem][spraycount] " + P6_SprayCount.Describe());
-                P7_Recycler.Apply(harmony);
-                Log.LogInfo("[QSystem][recycler] " + P7_Recycler.Describe());
-                P8_OrbitalRingCompat.Apply(harmony);
-                Log.LogInfo("[QSystem][orbitalring] " + P8_OrbitalRingCompat.Describe());
+                Speed.Apply(harmony);
+                Log.LogInfo("[QSystem][speed] " + Speed.Describe());
+                StationCharge.Apply(harmony);
+                Log.LogInfo("[QSystem][charge] " + StationCharge.Describe());
+                Dismantle.Apply(harmony);
+                Log.LogInfo("[QSystem][dismantle] " + Dismantle.Describe());
+                Isolation.Apply(harmony);
+                Log.LogInfo("[QSystem][isolation] " + Isolation.Describe());
+                ConsumePriority.Apply(harmony);
+                Log.LogInfo("[QSystem][consume] " + ConsumePriority.Describe());
+                DeferredPay.Apply(harmony);
+                Log.LogInfo("[QSystem][deferred] " + DeferredPay.Describe());
+                ConstructionGuard.Apply(harmony);
+                Log.LogInfo("[QSystem][construction] " + ConstructionGuard.Describe());
+                LabSpeed.Apply(harmony);
+                Log.LogInfo("[QSystem][lab] " + LabSpeed.Describe());
+                TurretFireRate.Apply(harmony);
+                Log.LogInfo("[QSystem][turret] " + TurretFireRate.Describe());
+                PowerGen.Apply(harmony);
+                Log.LogInfo("[QSystem][powergen] " + PowerGen.Describe());
+                PowerRange.Apply(harmony);
+                Log.LogInfo("[QSystem][powerrange] " + PowerRange.Describe());
+                Launcher.Apply(harmony);
+                Log.LogInfo("[QSystem][launcher] " + Launcher.Describe());
+                Sprayer.Apply(harmony);
+                Log.LogInfo("[QSystem][sprayer] " + Sprayer.Describe());
+                StorageGridsPatch.Apply(harmony);
+                Log.LogInfo("[QSystem][storage] " + StorageGridsPatch.Describe());
+                SplitterFilter.Apply(harmony);
+                Log.LogInfo("[QSystem][splitterfilter] " + SplitterFilter.Describe());
+                QualityFilterPicker.Apply(harmony);
+                Log.LogInfo("[QSystem][filterpicker] " + QualityFilterPicker.Describe());
+                SorterFilter.Apply(harmony);
+                Log.LogInfo("[QSystem][sorterfilter] " + SorterFilter.Describe());
+                SorterFilterUi.Apply(harmony);
+                Log.LogInfo("[QSystem][sorterfilter] " + SorterFilterUi.Describe());
+                FilterCopy.Apply(harmony);
+                Log.LogInfo("[QSystem][filtercopy] " + FilterCopy.Describe());
+                ItemQualityBadges.Apply(harmony);
+                Log.LogInfo("[QSystem][badges] " + ItemQualityBadges.Describe());
+                SprayCount.Apply(harmony);
+                Log.LogInfo("[QSystem][spraycount] " + SprayCount.Describe());
+                Recycler.Apply(harmony);
+                Log.LogInfo("[QSystem][recycler] " + Recycler.Describe());
+                OrbitalRingCompat.Apply(harmony);
+                Log.LogInfo("[QSystem][orbitalring] " + OrbitalRingCompat.Describe());
                 InstantBuildCapture.Apply(harmony);
                 Log.LogInfo("[QSystem][build] " + InstantBuildCapture.Describe());
-                P5_TenPointHalo.Install(gameObject);
-                Log.LogInfo("[QSystem][halo] " + P5_TenPointHalo.Describe());
+                TenPointHalo.Install(gameObject);
+                Log.LogInfo("[QSystem][halo] " + TenPointHalo.Describe());
             }
             catch (Exception e) { Log.LogError("[QSystem] Harmony PatchAll failed: " + e); }
         }
@@ -107,7 +107,7 @@ namespace DSPQualitySystem
             {
                 if (!_startupReported) PollStartup();
                 HandleHotkeys();
-                P5_TenPointHalo.Tick();
+                TenPointHalo.Tick();
                 StorageGrids.Tick();
             }
             catch (Exception e) { QualityEnv.WarnOnce("plugin.update", e); }
@@ -125,7 +125,7 @@ namespace DSPQualitySystem
 
                 _startupReported = true;
                 Log.LogInfo("[QSystem] LDB ready (items=" + dataArray.Length + "), running startup report.");
-                P0_Tables.Apply("LDB ready");
+                QualityTables.Apply("LDB ready");
                 StartupAudit.Run();
                 Log.LogInfo("[QSystem] === startup report complete ===");
             }

@@ -438,7 +438,7 @@ namespace DSPQualitySystem
                     sprayedInc, pts,
                     QualityRules.RollPercent,
                     10);
-                Patches.P5_Sprayer.NoteSpray(sprayedInc, gained);
+                Patches.Sprayer.NoteSpray(sprayedInc, gained);
                 return gained;
             }
             catch (Exception)

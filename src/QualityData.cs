@@ -619,11 +619,11 @@ namespace DSPQualitySystem
                 if (planetId < 0) return sprayedInc;
                 int points = GetBuildingInc(planetId, entityId);
                 // QualityMath.SprayBonus gets the sprayed points, the sprayer's level,
-                // QualityRules.RollPercent and the cap 10. P5_Sprayer then records both the input
+                // QualityRules.RollPercent and the cap 10. Sprayer then records both the input
                 // and the result.
                 int result = QualityMath.SprayBonus(sprayedInc, points,
                     QualityRules.RollPercent, 10);
-                Patches.P5_Sprayer.NoteSpray(sprayedInc, result);
+                Patches.Sprayer.NoteSpray(sprayedInc, result);
                 return result;
             }
             catch (Exception) { return sprayedInc; }

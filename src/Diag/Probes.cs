@@ -278,7 +278,7 @@ namespace DSPQualitySystem.Diag
             try
             {
                 log.LogInfo("[Probe][F8] enabled=" + QualityConfig.Enabled.Value);
-                Patches.P0_Tables.LogArrays(log);
+                Patches.QualityTables.LogArrays(log);
             }
             catch (System.Exception e)
             {

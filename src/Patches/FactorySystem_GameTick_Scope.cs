@@ -24,7 +24,7 @@ namespace DSPQualitySystem.Patches
     }
 
     // The power tick asks the generators for EnergyCap_* outside the factory tick: same planet scope,
-    // so P5_PowerGen reads the generator's own planet and not the last factory ticked.
+    // so PowerGen reads the generator's own planet and not the last factory ticked.
     [HarmonyPatch(typeof(PowerSystem), nameof(PowerSystem.GameTick), typeof(long), typeof(bool), typeof(bool), typeof(int))]
     internal static class PowerSystem_GameTick_Scope
     {

@@ -14,10 +14,10 @@ namespace DSPQualitySystem.Patches
                 QualityData.ClearAll();
                 QualityData.ClearAllRecyclers();
                 StorageGrids.ResetRuntime();
-                P5_SplitterFilter.ResetState();
-                P5_SorterFilter.ResetState();
-                P5_PowerRange.ResetState();
-                P1_DeferredPay.ResetState();
+                SplitterFilter.ResetState();
+                SorterFilter.ResetState();
+                PowerRange.ResetState();
+                DeferredPay.ResetState();
                 if (Plugin.Log != null) Plugin.Log.LogInfo("[QSystem][save] new game: quality data cleared");
             }
             catch (Exception e)

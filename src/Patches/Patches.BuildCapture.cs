@@ -129,7 +129,7 @@ namespace DSPQualitySystem.Patches
                 if (__result > 0)
                 {
                     QualityData.ClearPrebuild(__result);
-                    P4_ConsumePriority.CapturePasteConsumed(prebuild, __result);
+                    ConsumePriority.CapturePasteConsumed(prebuild, __result);
                 }
             }
             catch (Exception ex)
@@ -159,7 +159,7 @@ namespace DSPQualitySystem.Patches
                 int level = inc > 10 ? 10 : inc;
                 QualityData.SetBuildingInc(__instance.planetId, __result, (byte)level);
                 Probes.RecordBuildBinding(__result, level);
-                P5_PowerRange.ApplyForEntity(__instance, __instance.planetId, __result);
+                PowerRange.ApplyForEntity(__instance, __instance.planetId, __result);
             }
             catch (Exception ex)
             {

@@ -49,7 +49,7 @@ namespace DSPQualitySystem.Patches
                 _windowFrame = Time.frameCount;
                 _windows++;
                 ResetRecord();
-                P4_ConsumePriority.OpenInstantWindow();
+                ConsumePriority.OpenInstantWindow();
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 int receiptInc = 0;
-                P4_ConsumePriority.TryTakeReceipt(prebuildData.protoId, out receiptInc);
+                ConsumePriority.TryTakeReceipt(prebuildData.protoId, out receiptInc);
                 int perItem = 0;
                 if (_recordFrame == Time.frameCount && _itemId > 0 && _count > 0 &&
                     _itemId == prebuildData.protoId && _count == prebuildData.itemRequired)

@@ -37,10 +37,10 @@ namespace DSPQualitySystem.Patches
                 // path first; reset the runtime mirrors either way.
                 StorageGrids.ResetRuntime();
                 QualityData.ClearAllRecyclers();
-                P5_SplitterFilter.ResetState();
-                P5_SorterFilter.ResetState();
-                P5_PowerRange.ResetState();
-                P1_DeferredPay.ResetState();
+                SplitterFilter.ResetState();
+                SorterFilter.ResetState();
+                PowerRange.ResetState();
+                DeferredPay.ResetState();
                 QualitySave.ReadEmbedded(__instance, __0);
             }
             catch (Exception ex)

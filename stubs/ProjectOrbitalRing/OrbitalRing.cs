@@ -1,5 +1,5 @@
 // Stand-in for the ring mod "ProjectOrbitalRing" (another BepInEx plugin, assembly ProjectOrbitalRing),
-// which P8_OrbitalRingCompat reaches by reflection. Plain working replacement written from that
+// which OrbitalRingCompat reaches by reflection. Plain working replacement written from that
 // file's use: rings with pair slots, the ring's shared storage, elevator stores, and the mod's
 // three static moves. Copying ProjectOrbitalRing.dll next to GameHost.exe installs it.
 using System;
