@@ -287,7 +287,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                float v = SpeedPerPoint == null ? 2f : SpeedPerPoint.Value;
+                float v = SpeedPerPoint == null ? SpeedPerPointValue : SpeedPerPoint.Value;
                 if (v < 0f) return 0f;
                 if (v > 100f) return 100f;
                 return v;
@@ -299,7 +299,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                float v = MaxSpeedBonus == null ? 50f : MaxSpeedBonus.Value;
+                float v = MaxSpeedBonus == null ? MaxSpeedBonusValue : MaxSpeedBonus.Value;
                 if (v < 0f) return 0f;
                 if (v > 500f) return 500f;
                 return v;
@@ -314,7 +314,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                float v = ChargePerPoint == null ? 2f : ChargePerPoint.Value;
+                float v = ChargePerPoint == null ? ChargePerPointValue : ChargePerPoint.Value;
                 if (v < 0f) return 0f;
                 if (v > 100f) return 100f;
                 return v;
@@ -326,7 +326,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                float v = MaxChargeBonus == null ? 50f : MaxChargeBonus.Value;
+                float v = MaxChargeBonus == null ? MaxChargeBonusValue : MaxChargeBonus.Value;
                 if (v < 0f) return 0f;
                 if (v > 500f) return 500f;
                 return v;
@@ -339,7 +339,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                int v = ExtraUpgradeAbove == null ? 6 : ExtraUpgradeAbove.Value;
+                int v = ExtraUpgradeAbove == null ? ExtraUpgradeAboveValue : ExtraUpgradeAbove.Value;
                 if (v < 0) return 0;
                 if (v > 10) return 10;
                 return v;
@@ -352,7 +352,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                int v = DoubleUpgradeAt == null ? 10 : DoubleUpgradeAt.Value;
+                int v = DoubleUpgradeAt == null ? DoubleUpgradeAtValue : DoubleUpgradeAt.Value;
                 if (v < 0) return 0;
                 if (v > 10) return 10;
                 return v;
@@ -365,7 +365,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                int v = DebugInjectPoints == null ? 4 : DebugInjectPoints.Value;
+                int v = DebugInjectPoints == null ? DebugInjectPointsValue : DebugInjectPoints.Value;
                 if (v < 0) return 0;
                 int max = MaxLevel;
                 if (v > max) return max;
@@ -469,7 +469,7 @@ namespace DSPQualitySystem
         {
             get
             {
-                float v = StorageQualityGridsPerPoint == null ? 0.5f : StorageQualityGridsPerPoint.Value;
+                float v = StorageQualityGridsPerPoint == null ? StorageQualityGridsPerPointValue : StorageQualityGridsPerPoint.Value;
                 if (float.IsNaN(v) || float.IsInfinity(v) || v < 0f) return 0f;
                 if (v > 2f) return 2f;
                 return v;
@@ -528,62 +528,62 @@ namespace DSPQualitySystem
         }
 
         /// <summary>Gate for the whole quality system. Default true.</summary>
-        public static readonly QualityFixedBool Enabled = new QualityFixedBool(true);
+        public static readonly QualityFixedBool Enabled = new QualityFixedBool(EnabledValue);
 
         /// <summary>Default 100.</summary>
-        public static readonly QualityFixedInt IncPerPoint = new QualityFixedInt(100);
+        public static readonly QualityFixedInt IncPerPoint = new QualityFixedInt(IncPerPointValue);
 
         /// <summary>Default 250.</summary>
-        public static readonly QualityFixedInt PowerPerPoint = new QualityFixedInt(250);
+        public static readonly QualityFixedInt PowerPerPoint = new QualityFixedInt(PowerPerPointValue);
 
         /// <summary>Building rank-up chance per point, in percent. Default 1.5.</summary>
-        public static readonly QualityFixedFloat BuildingChancePerPoint = new QualityFixedFloat(1.5f);
+        public static readonly QualityFixedFloat BuildingChancePerPoint = new QualityFixedFloat(BuildingChancePerPointValue);
 
         /// <summary>Miner rank-up chance per point, in percent. Default 100.</summary>
-        public static readonly QualityFixedFloat MinerChancePerPoint = new QualityFixedFloat(100f);
+        public static readonly QualityFixedFloat MinerChancePerPoint = new QualityFixedFloat(MinerChancePerPointValue);
 
         /// <summary>Cap applied to any rank-chance before the dice roll, in percent. Default 60.</summary>
-        public static readonly QualityFixedInt MaxUpgradeChance = new QualityFixedInt(60);
+        public static readonly QualityFixedInt MaxUpgradeChance = new QualityFixedInt(MaxUpgradeChanceValue);
 
         /// <summary>Hard ceiling on stage. Default 10.</summary>
-        public static readonly QualityFixedInt MaxQuality = new QualityFixedInt(10);
+        public static readonly QualityFixedInt MaxQuality = new QualityFixedInt(MaxQualityValue);
 
         /// <summary>Give points back when a building is dismantled. Default true.</summary>
-        public static readonly QualityFixedBool GiveDismantleInc = new QualityFixedBool(true);
+        public static readonly QualityFixedBool GiveDismantleInc = new QualityFixedBool(GiveDismantleIncValue);
 
         /// <summary>Test-only point injection; default 4.</summary>
-        public static readonly QualityFixedInt DebugInjectPoints = new QualityFixedInt(4);
+        public static readonly QualityFixedInt DebugInjectPoints = new QualityFixedInt(DebugInjectPointsValue);
 
         /// <summary>v0.14.0 quality-effect redesign: which bonus law the quality speed effects
         /// use. "linear" is the v0.9.0 fixed-wall bonus; "curve" is the ramp. Unknown or
         /// missing values mean CURVE.</summary>
-        public static readonly QualityFixedString SpeedBonusMode = new QualityFixedString("curve");
+        public static readonly QualityFixedString SpeedBonusMode = new QualityFixedString(SpeedBonusModeValue);
 
         /// <summary>v0.9.0: percent added to crafting speed per total quality point. Default 2.</summary>
-        public static readonly QualityFixedFloat SpeedPerPoint = new QualityFixedFloat(2f);
+        public static readonly QualityFixedFloat SpeedPerPoint = new QualityFixedFloat(SpeedPerPointValue);
 
         /// <summary>v0.9.0: cap on the crafting speed bonus, in percent. Default 50.</summary>
-        public static readonly QualityFixedFloat MaxSpeedBonus = new QualityFixedFloat(50f);
+        public static readonly QualityFixedFloat MaxSpeedBonus = new QualityFixedFloat(MaxSpeedBonusValue);
 
         /// <summary>v0.9.0: percent of charging speed per total quality point. Default 2.</summary>
-        public static readonly QualityFixedFloat ChargePerPoint = new QualityFixedFloat(2f);
+        public static readonly QualityFixedFloat ChargePerPoint = new QualityFixedFloat(ChargePerPointValue);
 
         /// <summary>v0.9.0: cap on the charging speed bonus, in percent. Default 50.</summary>
-        public static readonly QualityFixedFloat MaxChargeBonus = new QualityFixedFloat(50f);
+        public static readonly QualityFixedFloat MaxChargeBonus = new QualityFixedFloat(MaxChargeBonusValue);
 
         /// <summary>v0.14.0 quality-effect redesign: point stage at which an EXTRA upgrade
         /// roll begins. Default 6, clamped 0..10.</summary>
-        public static readonly QualityFixedInt ExtraUpgradeAbove = new QualityFixedInt(6);
+        public static readonly QualityFixedInt ExtraUpgradeAbove = new QualityFixedInt(ExtraUpgradeAboveValue);
 
         /// <summary>v0.14.0 quality-effect redesign: point stage at which a double upgrade
         /// roll begins. Default 10, clamped 0..10.</summary>
-        public static readonly QualityFixedInt DoubleUpgradeAt = new QualityFixedInt(10);
+        public static readonly QualityFixedInt DoubleUpgradeAt = new QualityFixedInt(DoubleUpgradeAtValue);
 
         /// <summary>v0.18.2 rework: prefer the highest-quality stack when a consumer takes inventory.</summary>
-        public static readonly QualityFixedBool PreferHighQualityConsume = new QualityFixedBool(true);
+        public static readonly QualityFixedBool PreferHighQualityConsume = new QualityFixedBool(PreferHighQualityConsumeValue);
 
         /// <summary>v0.10.0 halo marker master switch.</summary>
-        public static readonly QualityFixedBool TenPointHalo = new QualityFixedBool(true);
+        public static readonly QualityFixedBool TenPointHalo = new QualityFixedBool(TenPointHaloValue);
 
         /// <summary>v0.10.0: "RRGGBB" hex of the halo ring; empty falls back to gold.</summary>
         public static readonly QualityFixedString TenPointHaloColor = new QualityFixedString(TenPointHaloColorValue);
