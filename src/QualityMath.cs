@@ -495,10 +495,10 @@ namespace DSPQualitySystem
 		}
 
 		/// <summary>INC returned with a dismantled building.</summary>
-		public static int DismantleIncFrom(int buildingInc, int kIncLevelMax, bool giveDismantleInc)
+		public static int DismantleIncFrom(int buildingInc, int maxLevel, bool giveDismantleInc)
 		{
 			if (!giveDismantleInc || buildingInc <= 0) return 0;
-			return ClampLevel(buildingInc, kIncLevelMax);
+			return ClampLevel(buildingInc, maxLevel);
 		}
 
 		/// <summary>Whether incoming items may join a grid stack: buildings in the player
@@ -519,17 +519,17 @@ namespace DSPQualitySystem
 			return storageType == 0;
 		}
 
-		/// <summary>Splits off the INC for <c>p</c> of <c>n</c> items holding <c>m</c> INC;
-		/// <c>n</c> and <c>m</c> keep the rest.</summary>
-		public static int SplitInc(ref int n, ref int m, int p)
+		/// <summary>Splits off the INC for <c>takeCount</c> of <c>count</c> items holding <c>inc</c> INC;
+		/// <c>count</c> and <c>inc</c> keep the rest.</summary>
+		public static int SplitInc(ref int count, ref int inc, int takeCount)
 		{
-			if (n <= 0 || p <= 0) return 0;
-			int perItem = m / n;
-			int remainder = m - perItem * n;
-			n = n - p;
-			remainder -= n;
-			int taken = remainder > 0 ? perItem * p + remainder : perItem * p;
-			m = m - taken;
+			if (count <= 0 || takeCount <= 0) return 0;
+			int perItem = inc / count;
+			int remainder = inc - perItem * count;
+			count = count - takeCount;
+			remainder -= count;
+			int taken = remainder > 0 ? perItem * takeCount + remainder : perItem * takeCount;
+			inc = inc - taken;
 			return taken;
 		}
 
