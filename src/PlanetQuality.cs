@@ -42,7 +42,7 @@ namespace DSPQualitySystem
             storageBase = Grow(storageBase, n);
             pickedSinceTick = Grow(pickedSinceTick, n);
             int oldPp = prevProduced == null ? 0 : prevProduced.Length;
-            prevProduced = Grow(prevProduced, n * 4);
+            prevProduced = Grow(prevProduced, n * QualityData.ProducedSlots);
             for (int i = oldPp; i < prevProduced.Length; i++) prevProduced[i] = -1;
         }
         static T[] Grow<T>(T[] source, int length)

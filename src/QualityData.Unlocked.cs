@@ -700,7 +700,7 @@ namespace DSPQualitySystem
                 if (cap > FilterMaxEntityId) cap = FilterMaxEntityId;
                 if (cap <= capacity) return;
 
-                int[] rules = new int[cap * 4];
+                int[] rules = new int[cap * QualityMath.SplitterPortCount];
                 byte[] mins = new byte[cap];
                 if (splitterRules.Length > 0)
                     Array.Copy(splitterRules, rules, splitterRules.Length);
@@ -713,8 +713,8 @@ namespace DSPQualitySystem
 
             internal int GetSplitterRule(int entityId, int port)
             {
-                int idx = entityId * 4 + port;
-                if (entityId < 0 || port < 0 || port >= 4
+                int idx = entityId * QualityMath.SplitterPortCount + port;
+                if (entityId < 0 || port < 0 || port >= QualityMath.SplitterPortCount
                     || idx >= splitterRules.Length)
                     return 0;
                 return splitterRules[idx];
@@ -723,9 +723,9 @@ namespace DSPQualitySystem
             internal bool HasAnySplitterRule(int entityId)
             {
                 if (entityId < 0) return false;
-                int o = entityId * 4;
-                if (o + 4 > splitterRules.Length) return false;
-                for (int p = 0; p < 4; p++)
+                int o = entityId * QualityMath.SplitterPortCount;
+                if (o + QualityMath.SplitterPortCount > splitterRules.Length) return false;
+                for (int p = 0; p < QualityMath.SplitterPortCount; p++)
                     if (splitterRules[o + p] != 0) return true;
                 return false;
             }
@@ -794,12 +794,12 @@ namespace DSPQualitySystem
         internal static void SetSplitterRule(int planetId, int entityId, int port, int packed)
         {
             if (entityId < 0 || entityId >= FilterMaxEntityId) return;
-            if (port < 0 || port >= 4) return;
+            if (port < 0 || port >= QualityMath.SplitterPortCount) return;
             int normalized = QualityMath.PackSplitterRule(
                 QualityMath.SplitterRuleItem(packed), QualityMath.SplitterRuleMin(packed));
             PlanetFilterTable t = GetOrCreateFilterTable(planetId);
             t.EnsureCapacity(entityId);
-            int idx = entityId * 4 + port;
+            int idx = entityId * QualityMath.SplitterPortCount + port;
             int old = t.splitterRules[idx];
             if (old == normalized) return;
             t.splitterRules[idx] = normalized;
@@ -813,10 +813,10 @@ namespace DSPQualitySystem
         {
             PlanetFilterTable t;
             if (!filterTables.TryGetValue(planetId, out t) || t == null) return;
-            if (entityId < 0 || entityId * 4 + 4 > t.splitterRules.Length)
+            if (entityId < 0 || entityId * QualityMath.SplitterPortCount + QualityMath.SplitterPortCount > t.splitterRules.Length)
                 return;
-            int baseIdx = entityId * 4;
-            for (int p = 0; p < 4; p++)
+            int baseIdx = entityId * QualityMath.SplitterPortCount;
+            for (int p = 0; p < QualityMath.SplitterPortCount; p++)
             {
                 if (t.splitterRules[baseIdx + p] != 0)
                 {

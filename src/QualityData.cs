@@ -949,7 +949,7 @@ namespace DSPQualitySystem
                 if (newCapacity > FilterMaxEntityId) newCapacity = FilterMaxEntityId;
                 if (newCapacity <= capacity) return;
 
-                int[] newSplitter = new int[newCapacity * 4];
+                int[] newSplitter = new int[newCapacity * QualityMath.SplitterPortCount];
                 byte[] newSorter = new byte[newCapacity];
                 if (splitterRules.Length > 0) Array.Copy(splitterRules, newSplitter, splitterRules.Length);
                 if (sorterMin.Length > 0) Array.Copy(sorterMin, newSorter, sorterMin.Length);
@@ -964,8 +964,8 @@ namespace DSPQualitySystem
             /// </summary>
             internal int GetSplitterRule(int entityId, int port)
             {
-                int index = entityId * 4 + port;
-                if (entityId < 0 || port < 0 || port >= 4
+                int index = entityId * QualityMath.SplitterPortCount + port;
+                if (entityId < 0 || port < 0 || port >= QualityMath.SplitterPortCount
                     || index >= splitterRules.Length) return 0;
                 return splitterRules[index];
             }
@@ -974,9 +974,9 @@ namespace DSPQualitySystem
             internal bool HasAnySplitterRule(int entityId)
             {
                 if (entityId < 0) return false;
-                int baseIndex = entityId * 4;
-                if (baseIndex + 4 > splitterRules.Length) return false;
-                for (int port = 0; port < 4; port++)
+                int baseIndex = entityId * QualityMath.SplitterPortCount;
+                if (baseIndex + QualityMath.SplitterPortCount > splitterRules.Length) return false;
+                for (int port = 0; port < QualityMath.SplitterPortCount; port++)
                 {
                     if (splitterRules[baseIndex + port] != 0) return true;
                 }
@@ -1057,11 +1057,11 @@ namespace DSPQualitySystem
         internal static void SetSplitterRule(int planetId, int entityId, int port, int packed)
         {
             if (entityId < 0 || entityId >= FilterMaxEntityId) return;
-            if (port < 0 || port >= 4) return;
+            if (port < 0 || port >= QualityMath.SplitterPortCount) return;
             int normalized = QualityMath.PackSplitterRule(QualityMath.SplitterRuleItem(packed), QualityMath.SplitterRuleMin(packed));
             PlanetFilterTable table = GetOrCreateFilterTable(planetId);
             table.EnsureCapacity(entityId);
-            int index = entityId * 4 + port;
+            int index = entityId * QualityMath.SplitterPortCount + port;
             int old = table.splitterRules[index];
             if (old == normalized) return;
             table.splitterRules[index] = normalized;
@@ -1084,9 +1084,9 @@ namespace DSPQualitySystem
         {
             PlanetFilterTable table;
             if (!filterTables.TryGetValue(planetId, out table) || table == null) return;
-            if (entityId < 0 || entityId * 4 + 4 > table.splitterRules.Length) return;
-            int baseIndex = entityId * 4;
-            for (int port = 0; port < 4; port++)
+            if (entityId < 0 || entityId * QualityMath.SplitterPortCount + QualityMath.SplitterPortCount > table.splitterRules.Length) return;
+            int baseIndex = entityId * QualityMath.SplitterPortCount;
+            for (int port = 0; port < QualityMath.SplitterPortCount; port++)
             {
                 if (table.splitterRules[baseIndex + port] != 0)
                 {
