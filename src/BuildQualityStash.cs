@@ -37,7 +37,7 @@ namespace DSPQualitySystem
         {
             if (!_capturing || itemId <= 0) return;
             if (perItem < 0) perItem = 0;
-            else if (perItem > 10) perItem = 10;
+            else if (perItem > QualityMath.IncPerItemMax) perItem = QualityMath.IncPerItemMax;
 
             if (_count >= MaxEntries) return;
             if (_count == _entries.Length)

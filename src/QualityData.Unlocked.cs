@@ -108,7 +108,7 @@ namespace DSPQualitySystem
             if (entityId < 0 || entityId > MaxEntityId) return;
             PlanetQuality q = GetOrCreate(planetId);
             q.EnsureCapacity(entityId + 1);
-            q.buildingInc[entityId] = inc > 10 ? (byte)10 : inc;
+            q.buildingInc[entityId] = inc > QualityMath.IncPerItemMax ? (byte)QualityMath.IncPerItemMax : inc;
 
             Action<int, int> ch = BuildingIncChanged;
             if (ch != null) ch.Invoke(planetId, entityId);
@@ -150,7 +150,7 @@ namespace DSPQualitySystem
             int remInc;
             int remCount;
             int taken = QualityMath.TakeOne(q.poolInc[entityId], q.poolCount[entityId],
-                10, out remInc, out remCount);
+                QualityMath.IncPerItemMax, out remInc, out remCount);
             q.poolInc[entityId] = remInc;
             q.poolCount[entityId] = remCount;
             return taken;
@@ -245,7 +245,7 @@ namespace DSPQualitySystem
         {
             if (prebuildId <= 0) return;
             if (perItem <= 0) { prebuildInc.Remove(prebuildId); return; }
-            if (perItem > 10) perItem = 10;
+            if (perItem > QualityMath.IncPerItemMax) perItem = QualityMath.IncPerItemMax;
             prebuildInc[prebuildId] = (byte)perItem;
         }
 
@@ -354,7 +354,7 @@ namespace DSPQualitySystem
                 int planetId = factory.planet.id;
                 if (planetId < 0) return 0;
                 byte pts = GetBuildingInc(planetId, entityId);
-                int inc = QualityMath.DismantleIncFrom(pts, 10, true);
+                int inc = QualityMath.DismantleIncFrom(pts, QualityMath.IncPerItemMax, true);
                 if (inc > 0 && QualityConfig.DebugProbes.Value
                     && _dismantleDebugLogged < 20)
                 {
@@ -437,7 +437,7 @@ namespace DSPQualitySystem
                 int gained = QualityMath.SprayBonus(
                     sprayedInc, pts,
                     QualityRules.RollPercent,
-                    10);
+                    QualityMath.IncPerItemMax);
                 Patches.Sprayer.NoteSpray(sprayedInc, gained);
                 return gained;
             }

@@ -185,7 +185,7 @@ namespace DSPQualitySystem
 
             PlanetQuality quality = GetOrCreate(planetId);
             quality.EnsureCapacity(entityId + 1);
-            quality.buildingInc[entityId] = inc > 10 ? (byte)10 : inc;
+            quality.buildingInc[entityId] = inc > QualityMath.IncPerItemMax ? (byte)QualityMath.IncPerItemMax : inc;
             // 구독자에게 설치 레벨 변경을 통지한다.
             Action<int, int> changed = BuildingIncChanged;
             if (changed != null) changed(planetId, entityId);
@@ -247,7 +247,7 @@ namespace DSPQualitySystem
             {
                 // 소비 규칙은 QualityMath.TakeOne 이 소유한다.
                 int taken = QualityMath.TakeOne(quality.poolInc[entityId], quality.poolCount[entityId],
-                    10, out int remainingPoints, out int remainingCount);
+                    QualityMath.IncPerItemMax, out int remainingPoints, out int remainingCount);
                 quality.poolInc[entityId] = remainingPoints;
                 quality.poolCount[entityId] = remainingCount;
                 return taken;
@@ -277,7 +277,7 @@ namespace DSPQualitySystem
                 if (entityId >= quality.poolInc.Length || entityId >= quality.poolCount.Length) return 0;
                 // 소비 공식·검증은 QualityMath.TakeStackAbove 가 단일 소유한다.
                 int totalPoints = QualityMath.TakeStackAbove(quality.poolInc[entityId], quality.poolCount[entityId],
-                    count, minPerItem, 10, out int remainingPoints, out int remainingCount);
+                    count, minPerItem, QualityMath.IncPerItemMax, out int remainingPoints, out int remainingCount);
                 quality.poolInc[entityId] = remainingPoints;
                 quality.poolCount[entityId] = remainingCount;
                 return totalPoints;
@@ -409,7 +409,7 @@ namespace DSPQualitySystem
                 prebuildInc.Remove(prebuildId);
                 return;
             }
-            if (perItem > 10) perItem = 10;
+            if (perItem > QualityMath.IncPerItemMax) perItem = QualityMath.IncPerItemMax;
             prebuildInc[prebuildId] = (byte)perItem;
         }
 
@@ -548,7 +548,7 @@ namespace DSPQualitySystem
                 // QualityMath.DismantleIncFrom gets that value together with the cap 10.
                 byte points = GetBuildingInc(planetId, entityId);
                 // 환산 규칙은 QualityMath.DismantleIncFrom 이 소유한다.
-                int inc = QualityMath.DismantleIncFrom(points, 10, true);
+                int inc = QualityMath.DismantleIncFrom(points, QualityMath.IncPerItemMax, true);
                 // Logs only positive results while DebugProbes is on, and at most 20 times.
                 if (inc > 0 && QualityConfig.DebugProbes.Value && _dismantleDebugLogged < 20)
                 {
@@ -622,7 +622,7 @@ namespace DSPQualitySystem
                 // QualityRules.RollPercent and the cap 10. Sprayer then records both the input
                 // and the result.
                 int result = QualityMath.SprayBonus(sprayedInc, points,
-                    QualityRules.RollPercent, 10);
+                    QualityRules.RollPercent, QualityMath.IncPerItemMax);
                 Patches.Sprayer.NoteSpray(sprayedInc, result);
                 return result;
             }
