@@ -418,28 +418,27 @@ namespace DSPQualitySystem.Save
                 bool firstSv2 = true;
                 if (filters != null && filters.splitterRuleCount > 0)
                 {
-                    int flCap = filters.capacity;
-                    for (int eId = 0; eId < flCap; eId++)
+                    for (int eId = 0; eId < filters.capacity; eId++)
                     {
-                        int fb = eId * SplitterPortsPerEntity;
-                        if (fb + SplitterPortsPerEntity > filters.splitterRules.Length) break;
+                        int baseIndex = eId * SplitterPortsPerEntity;
+                        if (baseIndex + SplitterPortsPerEntity > filters.splitterRules.Length) break;
                         bool anyRule = false;
-                        for (int p = 0; p < SplitterPortsPerEntity; p++)
+                        for (int port = 0; port < SplitterPortsPerEntity; port++)
                         {
-                            if (!QualityMath.SplitterRuleIsEmpty(filters.splitterRules[fb + p])) { anyRule = true; break; }
+                            if (!QualityMath.SplitterRuleIsEmpty(filters.splitterRules[baseIndex + port])) { anyRule = true; break; }
                         }
                         if (!anyRule) continue;
                         if (!firstSv2) sb.Append(',');
                         firstSv2 = false;
                         sb.Append("{\"e\":").Append(eId).Append(",\"o\":[");
                         bool firstPort = true;
-                        for (int pp = 0; pp < SplitterPortsPerEntity; pp++)
+                        for (int port = 0; port < SplitterPortsPerEntity; port++)
                         {
-                            int rule = filters.splitterRules[fb + pp];
+                            int rule = filters.splitterRules[baseIndex + port];
                             if (QualityMath.SplitterRuleIsEmpty(rule)) continue;
                             if (!firstPort) sb.Append(',');
                             firstPort = false;
-                            sb.Append("{\"p\":").Append(pp)
+                            sb.Append("{\"p\":").Append(port)
                               .Append(",\"i\":").Append(QualityMath.SplitterRuleItem(rule))
                               .Append(",\"m\":").Append(QualityMath.SplitterRuleMin(rule))
                               .Append('}');
@@ -572,15 +571,15 @@ namespace DSPQualitySystem.Save
                             cells = new List<StorageGrids.OverflowCell>(cellList.Count);
                             foreach (object co in cellList)
                             {
-                                Dictionary<string, object> co2 = co as Dictionary<string, object>;
-                                if (co2 == null) continue;
+                                Dictionary<string, object> cellNode = co as Dictionary<string, object>;
+                                if (cellNode == null) continue;
                                 StorageGrids.OverflowCell cell = new StorageGrids.OverflowCell();
-                                cell.grid = GetInt(co2, "g");
-                                cell.itemId = GetInt(co2, "i");
-                                cell.filter = GetInt(co2, "f");
-                                cell.count = GetInt(co2, "c");
-                                cell.stackSize = GetInt(co2, "s");
-                                cell.inc = GetInt(co2, "q");
+                                cell.grid = GetInt(cellNode, "g");
+                                cell.itemId = GetInt(cellNode, "i");
+                                cell.filter = GetInt(cellNode, "f");
+                                cell.count = GetInt(cellNode, "c");
+                                cell.stackSize = GetInt(cellNode, "s");
+                                cell.inc = GetInt(cellNode, "q");
                                 if (cell.grid < 0 || cell.itemId <= 0 || cell.count <= 0) continue;
                                 cells.Add(cell);
                             }
