@@ -149,7 +149,7 @@ namespace DSPQualitySystem
                 }
 
                 File.WriteAllText(path,
-                    QualityConfigText.BuildCfgText("0.19.2", entries),
+                    QualityConfigText.BuildCfgText(Plugin.VERSION, entries),
                     new UTF8Encoding(false));
                 ClearOrphanedEntries(cfg); // keys no longer bound are not re-emitted
                 Plugin.Log.LogInfo("[QSystem][config] rewrote cfg with cleaned Chinese layout ("
