@@ -10,7 +10,7 @@ using System.Text;
 
 namespace DSPQualitySystem
 {
-    /// <summary>Defaults + rebuild helpers for quality.cfg. No BepInEx references (testable offline).</summary>
+    /// <summary>Defaults + rebuild helpers for dsp.qualitysystem.cfg. No BepInEx references (testable offline).</summary>
     public static class QualityConfigText
     {
         public const string PluginName = "DSP Quality System";
@@ -142,7 +142,7 @@ namespace DSPQualitySystem
             return n;
         }
 
-        /// <summary>Rebuild quality.cfg: BepInEx header, [quality] section, then 16 player keys (in order).
+        /// <summary>Rebuild dsp.qualitysystem.cfg: BepInEx header, [quality] section, then 16 player keys (in order).
         /// Existing values win when the key exists in the current file; anything else is dropped.</summary>
         public static string BuildCfgText(string version, IList<KeyValuePair<string, string>> values)
         {
