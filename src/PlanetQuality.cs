@@ -1,9 +1,4 @@
 using System;
-using UnityEngine;
-using HarmonyLib;
-using BepInEx;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
 
 namespace DSPQualitySystem
 {

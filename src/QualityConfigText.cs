@@ -1,11 +1,5 @@
 using System;
-using UnityEngine;
-using HarmonyLib;
-using BepInEx;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
 using System.Text;
 
 namespace DSPQualitySystem

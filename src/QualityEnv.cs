@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using DSPQualitySystem;
 
 namespace DSPQualitySystem
 {
