@@ -333,7 +333,7 @@ namespace DSPQualitySystem
 			int current = currentInc > 0 ? currentInc : 0;
 			if (addCount <= 0 || perItem <= 0 || totalCount <= 0) return current;
 			if (perItem > IncPerItemMax) perItem = IncPerItemMax;
-			long cap = totalCount * 10L;
+			long cap = (long)totalCount * IncPerItemMax;
 			long total = current + (long)addCount * perItem;
 			if (total > cap) total = cap;
 			if (total > int.MaxValue) total = int.MaxValue;

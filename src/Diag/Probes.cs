@@ -303,7 +303,7 @@ namespace DSPQualitySystem.Diag
                     return;
                 }
                 var pq = QualityData.Get(planet.id);
-                int[] hist = new int[11];
+                int[] hist = new int[QualityTables.LevelCount];
                 int nonZeroEntities = 0;
                 if (pq != null) {
                     byte[] arr = pq.buildingInc;
@@ -314,7 +314,7 @@ namespace DSPQualitySystem.Diag
                     for (int i = 1; i < arr.Length; i++) {
                         int level = arr[i];
                         if (level < 0) level = 0;
-                        if (level > 10) level = 10;
+                        if (level > QualityMath.IncPerItemMax) level = QualityMath.IncPerItemMax;
                         hist[level]++;
                         if (level > 0) nonZeroEntities++;
                     }
