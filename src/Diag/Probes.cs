@@ -215,19 +215,19 @@ namespace DSPQualitySystem.Diag
                         " poolCount=" + QualityData.GetPoolCount(planetId, eid) +
                         " buildingInc=" + QualityData.GetBuildingInc(planetId, eid));
                     // Per-slot served / incServed / required counts.
-                    RecipeExecuteData red = a.recipeExecuteData;
-                    if (red != null && red.requireCounts != null &&
+                    RecipeExecuteData executeData = a.recipeExecuteData;
+                    if (executeData != null && executeData.requireCounts != null &&
                         a.served != null && a.incServed != null)
                     {
-                        int slots = red.requireCounts.Length;
+                        int slots = executeData.requireCounts.Length;
                         if (a.served.Length < slots) slots = a.served.Length;
                         if (a.incServed.Length < slots) slots = a.incServed.Length;
-                        string sb = "";
+                        string slotText = "";
                         for (int s = 0; s < slots; s++)
-                            sb += " s" + s + "=" + a.served[s] + "/" +
-                                  a.incServed[s] + "/" + red.requireCounts[s];
+                            slotText += " s" + s + "=" + a.served[s] + "/" +
+                                        a.incServed[s] + "/" + executeData.requireCounts[s];
                         log.LogInfo("[Probe][F5] eid=" + eid +
-                            " slots(served/incServed/need)" + sb);
+                            " slots(served/incServed/need)" + slotText);
                     }
                     shown++;
                 }
