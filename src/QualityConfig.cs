@@ -81,9 +81,9 @@ namespace DSPQualitySystem
                 QualityConfigText.DescriptionOf("sprayerIncBonus"));
             ItemQualityBadges = cfg.Bind(Section, "itemQualityBadges", true,
                 QualityConfigText.DescriptionOf("itemQualityBadges"));
-            ItemQualityBadgeStyle = cfg.Bind(Section, "itemQualityBadgeStyle", "number",
+            ItemQualityBadgeStyle = cfg.Bind(Section, "itemQualityBadgeStyle", QualityMath.BadgeStyleNumber,
                 QualityConfigText.DescriptionOf("itemQualityBadgeStyle"));
-            ItemQualityBadgeMinPoints = cfg.Bind(Section, "itemQualityBadgeMinPoints", 1,
+            ItemQualityBadgeMinPoints = cfg.Bind(Section, "itemQualityBadgeMinPoints", QualityMath.BadgeDefaultMinPoints,
                 QualityConfigText.DescriptionOf("itemQualityBadgeMinPoints"));
             TenPointMarkerStyle = cfg.Bind(Section, "tenPointMarkerStyle", "auto",
                 QualityConfigText.DescriptionOf("tenPointMarkerStyle"));
@@ -504,9 +504,9 @@ namespace DSPQualitySystem
         {
             get
             {
-                int v = ItemQualityBadgeMinPoints == null ? 1 : ItemQualityBadgeMinPoints.Value;
+                int v = ItemQualityBadgeMinPoints == null ? QualityMath.BadgeDefaultMinPoints : ItemQualityBadgeMinPoints.Value;
                 if (v < 1) return 1;
-                if (v > 10) return 10;
+                if (v > QualityMath.BadgeMaxPoints) return QualityMath.BadgeMaxPoints;
                 return v;
             }
         }
