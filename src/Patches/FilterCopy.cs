@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace DSPQualitySystem.Patches
 {
-    // P6: 분류기/분배기 설정 복사-붙여넣기 (건설 중 C/V)
+    // 분류기/분배기 설정 복사-붙여넣기 (건설 중 C/V)
     internal static class FilterCopy
     {
         private const string Tag = "[QSystem][filtercopy] ";

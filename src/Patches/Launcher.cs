@@ -4,7 +4,7 @@ using HarmonyLib;
 
 namespace DSPQualitySystem.Patches
 {
-    // P5: launcher launch-rate bonus (ejector/silo). A prefix on each launcher's InternalUpdate scales the
+    // Launcher launch-rate bonus (ejector/silo). A prefix on each launcher's InternalUpdate scales the
     // incoming power argument by the per-entity LauncherSpeedFactor. A factor of 1.0 or less (non-quality /
     // unknown entities) leaves the vanilla launch rate unchanged.
     //
@@ -210,7 +210,7 @@ namespace DSPQualitySystem.Patches
             return PatchCommon.ResolvePlanetId(out viaEnv);
         }
 
-        // Best-effort state line for the P5 status dump.
+        // Best-effort state line for the status dump.
         internal static string Describe()
         {
             try

@@ -4,7 +4,7 @@ using HarmonyLib;
 
 namespace DSPQualitySystem.Patches
 {
-    // P5: power generator OUTPUT bonus. A postfix on PowerGeneratorComponent.EnergyCap_* grows the returned
+    // Power generator OUTPUT bonus. A postfix on PowerGeneratorComponent.EnergyCap_* grows the returned
     // capacity of the building:
     //   capacity *= QualityData.PowerGenFactor(planetId, entityId)
     //   __instance.capacityCurrentTick = boosted capacity
@@ -160,7 +160,7 @@ namespace DSPQualitySystem.Patches
             }
         }
 
-        // Best-effort state line for the P5 status dump.
+        // Best-effort state line for the status dump.
         internal static string Describe()
         {
             try

@@ -12,7 +12,7 @@ using HarmonyLib;
 
 namespace DSPQualitySystem.Patches
 {
-    // The turret fire rate bonus (P5): a prefix on TurretComponent.Shoot_* scales the `power` argument by the
+    // The turret fire rate bonus: a prefix on TurretComponent.Shoot_* scales the `power` argument by the
     // turret's quality fire-rate factor (see QualityData.TurretFireFactor), so the turret fires faster.
     // Harmony prefixes never swallow exceptions, so every handler is wrapped. Controlled by
     // QualityConfig.TurretFireRateBonus.
