@@ -716,23 +716,23 @@ namespace DSPQualitySystem.Patches
 
         // Walks the stacked storage chain from the top down, each storage under its entity mutex.
         // A chest with a battle base has its banned grids excluded from the reachable range.
-        private static bool FilterStorage(PlanetFactory factory, int storageId, int filter, int[] needs, int min,
+        private static bool FilterStorage(PlanetFactory factory, int entityId, int filter, int[] needs, int min,
             out byte stack, out byte inc, ref int result)
         {
             stack = 1;
             inc = 0;
             result = 0;
             FactoryStorage pool = factory.factoryStorage;
-            if (pool == null || pool.storagePool == null || storageId <= 0)
+            if (pool == null || pool.storagePool == null || entityId <= 0)
             {
                 return true;
             }
             EntityData[] entities = factory.entityPool;
-            if (entities == null || storageId >= entities.Length)
+            if (entities == null || entityId >= entities.Length)
             {
                 return true;
             }
-            int containerId = entities[storageId].storageId;
+            int containerId = entities[entityId].storageId;
             if (containerId <= 0 || containerId >= pool.storagePool.Length)
             {
                 return true;

@@ -179,10 +179,10 @@ namespace DSPQualitySystem.Patches
                 // Gesture = shift+right-click on the filter icon; with ctrl held
                 // the threshold is cleared. Plain clicks fall through without cycling.
                 bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-                bool reverse = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
+                bool clear = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
                 if (!shift) { return; }
                 int old = QualityData.GetSorterMin(planetId, entityId);
-                int next = reverse ? 0 : QualityMath.NextQualityMin(old);
+                int next = clear ? 0 : QualityMath.NextQualityMin(old);
                 QualityData.SetSorterMin(planetId, entityId, next);
                 _clicks++;
                 if (w.filterText != null)
