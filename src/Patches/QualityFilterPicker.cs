@@ -242,10 +242,10 @@ namespace DSPQualitySystem.Patches
                         _kind = Kind.None;
                         return;
                     }
-                    int splinterRules = QualityData.GetSplitterRule(_planetId, _entityId, _port);
-                    _itemId = QualityMath.SplitterRuleItem(splinterRules);
-                    _min = QualityMath.SplitterRuleMin(splinterRules);
-                    _on = !QualityMath.SplitterRuleIsEmpty(splinterRules);
+                    int rule = QualityData.GetSplitterRule(_planetId, _entityId, _port);
+                    _itemId = QualityMath.SplitterRuleItem(rule);
+                    _min = QualityMath.SplitterRuleMin(rule);
+                    _on = !QualityMath.SplitterRuleIsEmpty(rule);
                     BuildRow(picker, true);
                     WrapReturn(picker);
                 }
