@@ -349,13 +349,13 @@ namespace DSPQualitySystem.Patches
             {
                 if (!_armed || factory == null) return;
                 _bpPendingValid = false;
-                if (!DescribeEntity(factory, entityId, out int pid, out int protoId, out bool splitter, out bool sorter)) { _clipValid = false; return; }
+                if (!DescribeEntity(factory, entityId, out int planetId, out int protoId, out bool splitter, out bool sorter)) { _clipValid = false; return; }
                 _clipValid = true;
                 _clipProtoId = protoId;
                 _clipSplitter = splitter;
                 _clipSorter = sorter;
-                for (int i = 0; i < 4; i++) _clipRules[i] = splitter ? QualityData.GetSplitterRule(pid, entityId, i) : 0;
-                _clipMin = sorter ? QualityData.GetSorterMin(pid, entityId) : 0;
+                for (int i = 0; i < 4; i++) _clipRules[i] = splitter ? QualityData.GetSplitterRule(planetId, entityId, i) : 0;
+                _clipMin = sorter ? QualityData.GetSorterMin(planetId, entityId) : 0;
                 _copies++;
                 PatchCommon.Debug(ref _logCopies, Tag + source + " eid=" + entityId + " proto=" + protoId + " split=" + (splitter ? "1" : "0") + " sorter=" + (sorter ? "1" : "0") + " min=" + _clipMin + " rules=[" + _clipRules[0] + "," + _clipRules[1] + "," + _clipRules[2] + "," + _clipRules[3] + "]");
             }
@@ -373,10 +373,10 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 if (!_clipValid) return;
-                if (!DescribeEntity(factory, entityId, out int pid, out int protoId, out bool splitter, out bool sorter)) return;
+                if (!DescribeEntity(factory, entityId, out int planetId, out int protoId, out bool splitter, out bool sorter)) return;
                 if ((splitter && !_clipSplitter) || (sorter && !_clipSorter)) return;   // 종류 불일치 → 건드리지 않음
-                if (splitter) for (int i = 0; i < 4; i++) QualityData.SetSplitterRule(pid, entityId, i, _clipRules[i]);
-                if (sorter) QualityData.SetSorterMin(pid, entityId, _clipMin);
+                if (splitter) for (int i = 0; i < 4; i++) QualityData.SetSplitterRule(planetId, entityId, i, _clipRules[i]);
+                if (sorter) QualityData.SetSorterMin(planetId, entityId, _clipMin);
                 PatchCommon.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + protoId + " from=" + _clipProtoId + " min=" + _clipMin);
             }
             catch (Exception ex) { PatchCommon.WarnOnce("filtercopy.apply-to", ex.ToString()); }
@@ -396,11 +396,11 @@ namespace DSPQualitySystem.Patches
             try
             {
                 if (!_armed || factory == null || kind == 0) return false;
-                if (!DescribeEntity(factory, entityId, out int pid, out int targetProtoId, out bool splitter, out bool sorter)) return false;
+                if (!DescribeEntity(factory, entityId, out int planetId, out int targetProtoId, out bool splitter, out bool sorter)) return false;
                 if ((kind == 1 && !splitter) || (kind == 2 && !sorter)) return false;
                 if (protoId > 0 && protoId != targetProtoId) return false;
-                if (splitter) for (int i = 0; i < 4; i++) { int rule = rules != null && i < rules.Length ? rules[i] : 0; QualityData.SetSplitterRule(pid, entityId, i, rule); }
-                if (sorter) QualityData.SetSorterMin(pid, entityId, min);
+                if (splitter) for (int i = 0; i < 4; i++) { int rule = rules != null && i < rules.Length ? rules[i] : 0; QualityData.SetSplitterRule(planetId, entityId, i, rule); }
+                if (sorter) QualityData.SetSorterMin(planetId, entityId, min);
                 PatchCommon.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + targetProtoId + " kind=" + kind + " min=" + min);
                 return true;
             }
