@@ -109,8 +109,8 @@ namespace DSPQualitySystem.Patches
         {
             try
             {
-                PlanetData pd = factory.planet;
-                if (pd != null && pd.factoryLoaded && pd.factoryModel != null) pd.factoryModel.RefreshPowerNodes();
+                PlanetData planet = factory.planet;
+                if (planet != null && planet.factoryLoaded && planet.factoryModel != null) planet.factoryModel.RefreshPowerNodes();
             }
             catch (Exception) { /* best effort */ }
         }
