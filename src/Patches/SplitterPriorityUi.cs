@@ -328,14 +328,14 @@ namespace DSPQualitySystem.Patches
                     if (vn.image == null) vn.image = clone.GetComponentInChildren<Image>();
                 }
                 // The clone's own captions are blanked and disabled; the row has its own label.
-                var committed = clone.GetComponentsInChildren<Text>(true);
+                var captions = clone.GetComponentsInChildren<Text>(true);
                 // The true flag also collects inactive children, so a caption enabled later still
                 // shows nothing.
-                for (int i = 0; i < committed.Length; i++)
+                for (int i = 0; i < captions.Length; i++)
                 {
-                    if (committed[i] == null) continue;
-                    committed[i].text = string.Empty;
-                    committed[i].enabled = false;
+                    if (captions[i] == null) continue;
+                    captions[i].text = string.Empty;
+                    captions[i].enabled = false;
                 }
                 _toggle = t;
                 _vanilla = vn;
