@@ -18,7 +18,7 @@ namespace DSPQualitySystem.Patches
         private static int _clipProtoId;
         private static bool _clipSplitter;
         private static bool _clipSorter;
-        private static readonly int[] _clipRules = new int[4];
+        private static readonly int[] _clipRules = new int[QualityMath.SplitterPortCount];
         private static int _clipMin;
 
         private static int _copies;
@@ -29,7 +29,7 @@ namespace DSPQualitySystem.Patches
         private static bool _bpPendingValid;
         private static int _bpPendingKind;
         private static int _bpPendingProtoId;
-        private static readonly int[] _bpPendingRules = new int[4];
+        private static readonly int[] _bpPendingRules = new int[QualityMath.SplitterPortCount];
         private static int _bpPendingMin;
         private static bool _bpAppendedThisPaste;
         private static long _blueprintWrites, _blueprintReads;
@@ -188,7 +188,7 @@ namespace DSPQualitySystem.Patches
                 if (!_armed) return;
                 if ((_inBlueprintGen && _bpGenFrame == Time.frameCount) && _clipValid)
                 {
-                    int kind = _clipSplitter ? 1 : (_clipSorter ? 2 : 0);
+                    int kind = _clipSplitter ? QualityMath.BlueprintBlockKindSplitter : (_clipSorter ? QualityMath.BlueprintBlockKindSorter : 0);
                     if (kind == 0) return;
                     AppendBlock(ref _parameters, ref _paramCount, kind, _clipProtoId, _clipRules, _clipMin);
                     _blueprintWrites++;
@@ -354,7 +354,7 @@ namespace DSPQualitySystem.Patches
                 _clipProtoId = protoId;
                 _clipSplitter = splitter;
                 _clipSorter = sorter;
-                for (int i = 0; i < 4; i++) _clipRules[i] = splitter ? QualityData.GetSplitterRule(planetId, entityId, i) : 0;
+                for (int i = 0; i < QualityMath.SplitterPortCount; i++) _clipRules[i] = splitter ? QualityData.GetSplitterRule(planetId, entityId, i) : 0;
                 _clipMin = sorter ? QualityData.GetSorterMin(planetId, entityId) : 0;
                 _copies++;
                 PatchCommon.Debug(ref _logCopies, Tag + source + " eid=" + entityId + " proto=" + protoId + " split=" + (splitter ? "1" : "0") + " sorter=" + (sorter ? "1" : "0") + " min=" + _clipMin + " rules=[" + _clipRules[0] + "," + _clipRules[1] + "," + _clipRules[2] + "," + _clipRules[3] + "]");
@@ -375,7 +375,7 @@ namespace DSPQualitySystem.Patches
                 if (!_clipValid) return;
                 if (!DescribeEntity(factory, entityId, out int planetId, out int protoId, out bool splitter, out bool sorter)) return;
                 if ((splitter && !_clipSplitter) || (sorter && !_clipSorter)) return;   // 종류 불일치 → 건드리지 않음
-                if (splitter) for (int i = 0; i < 4; i++) QualityData.SetSplitterRule(planetId, entityId, i, _clipRules[i]);
+                if (splitter) for (int i = 0; i < QualityMath.SplitterPortCount; i++) QualityData.SetSplitterRule(planetId, entityId, i, _clipRules[i]);
                 if (sorter) QualityData.SetSorterMin(planetId, entityId, _clipMin);
                 PatchCommon.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + protoId + " from=" + _clipProtoId + " min=" + _clipMin);
             }
@@ -397,9 +397,9 @@ namespace DSPQualitySystem.Patches
             {
                 if (!_armed || factory == null || kind == 0) return false;
                 if (!DescribeEntity(factory, entityId, out int planetId, out int targetProtoId, out bool splitter, out bool sorter)) return false;
-                if ((kind == 1 && !splitter) || (kind == 2 && !sorter)) return false;
+                if ((kind == QualityMath.BlueprintBlockKindSplitter && !splitter) || (kind == QualityMath.BlueprintBlockKindSorter && !sorter)) return false;
                 if (protoId > 0 && protoId != targetProtoId) return false;
-                if (splitter) for (int i = 0; i < 4; i++) { int rule = rules != null && i < rules.Length ? rules[i] : 0; QualityData.SetSplitterRule(planetId, entityId, i, rule); }
+                if (splitter) for (int i = 0; i < QualityMath.SplitterPortCount; i++) { int rule = rules != null && i < rules.Length ? rules[i] : 0; QualityData.SetSplitterRule(planetId, entityId, i, rule); }
                 if (sorter) QualityData.SetSorterMin(planetId, entityId, min);
                 PatchCommon.Effective(ref _pastes, "filtercopy", " " + source + " eid=" + entityId + " proto=" + targetProtoId + " kind=" + kind + " min=" + min);
                 return true;

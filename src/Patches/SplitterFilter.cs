@@ -60,37 +60,37 @@ namespace DSPQualitySystem.Patches
 
         private static int[] PortRules
         {
-            get { return _portRules ?? (_portRules = new int[4]); }
+            get { return _portRules ?? (_portRules = new int[QualityMath.SplitterPortCount]); }
         }
 
         private static int[] PortBelts
         {
-            get { return _portBelts ?? (_portBelts = new int[4]); }
+            get { return _portBelts ?? (_portBelts = new int[QualityMath.SplitterPortCount]); }
         }
 
         private static int[] OutBelts
         {
-            get { return _outBelts ?? (_outBelts = new int[4]); }
+            get { return _outBelts ?? (_outBelts = new int[QualityMath.SplitterPortCount]); }
         }
 
         private static int[] Candidates
         {
-            get { return _candidates ?? (_candidates = new int[4]); }
+            get { return _candidates ?? (_candidates = new int[QualityMath.SplitterPortCount]); }
         }
 
         private static CargoPath[] InPaths
         {
-            get { return _inPaths ?? (_inPaths = new CargoPath[4]); }
+            get { return _inPaths ?? (_inPaths = new CargoPath[QualityMath.SplitterPortCount]); }
         }
 
         private static int[] InCargo
         {
-            get { return _inCargo ?? (_inCargo = new int[4]); }
+            get { return _inCargo ?? (_inCargo = new int[QualityMath.SplitterPortCount]); }
         }
 
         private static int[] InIndex
         {
-            get { return _inIndex ?? (_inIndex = new int[4]); }
+            get { return _inIndex ?? (_inIndex = new int[QualityMath.SplitterPortCount]); }
         }
 
         internal static bool Armed { get { return _armed; } }
@@ -273,7 +273,7 @@ namespace DSPQualitySystem.Patches
             outs[1] = sp.output1;
             outs[2] = sp.output2;
             outs[3] = sp.output3;
-            for (int i = 0; i < 4; i++) { rules[i] = QualityData.GetSplitterRule(planetId, sp.entityId, i); }
+            for (int i = 0; i < QualityMath.SplitterPortCount; i++) { rules[i] = QualityData.GetSplitterRule(planetId, sp.entityId, i); }
             int count = 0;
             count = Gather(traffic, sp.input0, 0, inPaths, inCargo, inIndex, count);
             count = Gather(traffic, sp.input1, 1, inPaths, inCargo, inIndex, count);
@@ -360,7 +360,7 @@ namespace DSPQualitySystem.Patches
         // false so the next admitted port may be tried.
         private static bool TryMoveToSlot(CargoTraffic traffic, ref SplitterComponent sp, int port, int[] belts, int[] outs, CargoPath inPath, int inputIndex)
         {
-            if (port < 0 || port >= 4) { return false; }
+            if (port < 0 || port >= QualityMath.SplitterPortCount) { return false; }
             int outputBelt = belts[port];
             int slot = QualityMath.FindOutputIndex(outs, outputBelt);
             if (slot < 0) { return false; }
@@ -386,7 +386,7 @@ namespace DSPQualitySystem.Patches
         // Belt-end cargo for one input, read from the belt's resolved path.
         private static int Gather(CargoTraffic traffic, int beltId, int slot, CargoPath[] paths, int[] cargos, int[] indexes, int count)
         {
-            if (beltId == 0 || count >= 4) { return count; }
+            if (beltId == 0 || count >= QualityMath.SplitterPortCount) { return count; }
             CargoPath path = PathOf(traffic, beltId, default(SplitterComponent));
             if (path == null) { return count; }
             int cargoId = path.GetCargoIdAtRear();
