@@ -62,7 +62,7 @@ namespace DSPQualitySystem.Patches
         {
             try
             {
-                if ((++hits % 200L) != 0L)
+                if ((++hits % PatchCommon.EffectiveLogEvery) != 0L)
                 {
                     return;
                 }

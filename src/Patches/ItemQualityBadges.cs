@@ -478,7 +478,7 @@ namespace DSPQualitySystem.Patches
 
         internal static void DebugDraw(string message)
         {
-            if (_debugLogged >= 20)
+            if (_debugLogged >= PatchCommon.DebugLogLimit)
             {
                 return;
             }

@@ -729,7 +729,7 @@ namespace DSPQualitySystem.Patches
                 {
                     int[] arr = entry.SharedArray;
                     if (arr == null || arr.Length < 2) { return; }
-                    long cap = (long)arr[0] * 10L;
+                    long cap = (long)arr[0] * QualityMath.IncPerItemMax;
                     long t = (long)arr[1] + points;
                     arr[1] = t > cap ? (int)cap : (int)t;
                     return;
@@ -737,7 +737,7 @@ namespace DSPQualitySystem.Patches
                 if (entry.Store != null && entry.StoreIndex >= 0 && entry.StoreIndex < entry.Store.Length)
                 {
                     int idx = entry.StoreIndex;
-                    long cap = (long)entry.Store[idx].count * 10L;
+                    long cap = (long)entry.Store[idx].count * QualityMath.IncPerItemMax;
                     long t = (long)entry.Store[idx].inc + points;
                     entry.Store[idx].inc = t > cap ? (int)cap : (int)t;
                 }

@@ -518,7 +518,7 @@ namespace DSPQualitySystem.Patches
             {
                 return;
             }
-            int rule = _on ? QualityMath.PackSplitterRule(_itemId, _min) : 0;
+            int rule = _on ? QualityMath.PackSplitterRule(_itemId, _min) : QualityMath.SplitterRuleNone;
             QualityData.SetSplitterRule(_planetId, _entityId, _port, rule);
             _writes++;
             QualityEnv.LogInfo(Tag + "splitter port=" + _port + " on=" + _on + " item=" + _itemId + " min=" + _min + " p=" + _planetId + " e=" + _entityId);

@@ -963,7 +963,7 @@ namespace DSPQualitySystem.Patches
             int count = QualityData.GetPoolCount(planetId, entityId);
             int removeInc;
             int remaining;
-            int points = QualityMath.TakeOne(poolInc, count, 10, out removeInc, out remaining);
+            int points = QualityMath.TakeOne(poolInc, count, QualityMath.IncPerItemMax, out removeInc, out remaining);
             bool eligible = points >= min;
             if (!eligible)
             {

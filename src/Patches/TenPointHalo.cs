@@ -379,7 +379,7 @@ namespace DSPQualitySystem.Patches
                     Vector3 markerTop = center + normal * (depth * 0.5f);
                     Vector3 markerPos = markerTop + normal * (ringHeight + bobOffset);
                     float distance = Vector3.Distance(camera.transform.position, markerPos);
-                    if (distance > 120f)
+                    if (distance > QualityMath.HaloMaxDrawDistance)
                     {
                         continue;
                     }
