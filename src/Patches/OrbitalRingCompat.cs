@@ -108,7 +108,7 @@ namespace DSPQualitySystem.Patches
         /// </summary>
         private sealed class CallState
         {
-            public Boolean Active;
+            public bool Active;
             public int Mode;
             public int PlanetId;
             public int EntityId;

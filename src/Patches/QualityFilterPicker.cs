@@ -229,7 +229,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 UIItemPicker picker = UIRoot.instance.uiGame.itemPicker;
-                if (picker == null || !((ManualBehaviour)picker).active || picker.pickerTrans == null)
+                if (picker == null || !picker.active || picker.pickerTrans == null)
                 {
                     _kind = Kind.None;
                     return;

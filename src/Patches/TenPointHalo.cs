@@ -713,8 +713,7 @@ namespace DSPQualitySystem.Patches
 
                 if (!instance.used)
                 {
-                    bool wasActive = instance.go.activeSelf;
-                    if (wasActive)
+                    if (instance.go.activeSelf)
                     {
                         instance.go.SetActive(false);
                     }
