@@ -186,7 +186,7 @@ namespace DSPQualitySystem.Patches
                 QualityEnv.LogInfo("[QSystem][splitters] in-window checkbox built: " +
                     (_cloneUsed ? "cloned UIToggle '" + _sourceName + "'" : "uGUI fallback") +
                     " under '" + host.name + "' via=" + (viaTitle ? "title-parent" : "windowTrans") +
-                    " anchorMin=anchorMax=(0,1) pivot=(0,1) anchoredPosition=(" + (viaTitle ? RowLeft : BoxSize) +
+                    " anchorMin=anchorMax=(0,1) pivot=(0,1) anchoredPosition=(" + (viaTitle ? RowLeft : 18f) +
                     "," + (viaTitle ? RowTop : -64f) + ") size=(" + RowWidth + "," + RowHeight +
                     ") font=" + LabelFontSize + " labelLeft=" + LabelLeft);
                 return true;
@@ -246,7 +246,7 @@ namespace DSPQualitySystem.Patches
             rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = viaTitle
                 ? new Vector2(RowLeft, RowTop)
-                : new Vector2(BoxSize, -64f);
+                : new Vector2(18f, -64f);
             rect.sizeDelta = new Vector2(RowWidth, RowHeight);
             rect.localScale = Vector3.one;
         }
