@@ -53,26 +53,24 @@ namespace DSPQualitySystem.Patches
 
         private static UnityEngine.Texture2D BuildRingTexture()
         {
-            const int textureSize = TextureSize;
-            Texture2D texture = new Texture2D(textureSize, textureSize, UnityEngine.TextureFormat.RGBA32, false);
+            Texture2D texture = new Texture2D(TextureSize, TextureSize, UnityEngine.TextureFormat.RGBA32, false);
             texture.name = "DSPQualitySystem.HaloRing";
             texture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
             texture.filterMode = UnityEngine.FilterMode.Bilinear;
 
             UnityEngine.Color haloColor = HaloColor;
-            UnityEngine.Color[] pixels = new UnityEngine.Color[textureSize * textureSize];
-            float center = textureSize * 0.5f;
-            for (int y = 0; y < textureSize; y++)
+            UnityEngine.Color[] pixels = new UnityEngine.Color[TextureSize * TextureSize];
+            float center = TextureSize * 0.5f;
+            for (int y = 0; y < TextureSize; y++)
             {
-                for (int x = 0; x < textureSize; x++)
+                for (int x = 0; x < TextureSize; x++)
                 {
                     float dx = (x + 0.5f - center) / center;
                     float dy = (y + 0.5f - center) / center;
                     float distance = UnityEngine.Mathf.Sqrt(dx * dx + dy * dy);
                     float alpha = QualityMath.HaloAlphaAt(distance);
 
-                    UnityEngine.Color pixel = new UnityEngine.Color(haloColor.r, haloColor.g, haloColor.b, alpha);
-                    pixels[y * textureSize + x] = pixel;
+                    pixels[y * TextureSize + x] = new UnityEngine.Color(haloColor.r, haloColor.g, haloColor.b, alpha);
                 }
             }
 
