@@ -263,7 +263,7 @@ namespace DSPQualitySystem.Patches
                 __0 = s;
                 // Logs only while the DebugProbes entry exists and is on, and stops after 20 lines
                 // until ResetState.
-                if (_applyLogs < 20 && QualityConfig.DebugProbes != null && QualityConfig.DebugProbes.Value)
+                if (_applyLogs < PatchCommon.DebugLogLimit && QualityConfig.DebugProbes != null && QualityConfig.DebugProbes.Value)
                 {
                     _applyLogs++;
                     QualityEnv.LogInfo("[QSystem][splitters] priority order p=" + planetId +
