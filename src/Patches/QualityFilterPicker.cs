@@ -229,7 +229,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 UIItemPicker picker = UIRoot.instance.uiGame.itemPicker;
-                if (picker == null || !((ManualBehaviour)picker).active || picker.pickerTrans == null)
+                if (picker == null || !picker.active || picker.pickerTrans == null)
                 {
                     _kind = Kind.None;
                     return;
@@ -242,10 +242,10 @@ namespace DSPQualitySystem.Patches
                         _kind = Kind.None;
                         return;
                     }
-                    int splinterRules = QualityData.GetSplitterRule(_planetId, _entityId, _port);
-                    _itemId = QualityMath.SplitterRuleItem(splinterRules);
-                    _min = QualityMath.SplitterRuleMin(splinterRules);
-                    _on = !QualityMath.SplitterRuleIsEmpty(splinterRules);
+                    int rule = QualityData.GetSplitterRule(_planetId, _entityId, _port);
+                    _itemId = QualityMath.SplitterRuleItem(rule);
+                    _min = QualityMath.SplitterRuleMin(rule);
+                    _on = !QualityMath.SplitterRuleIsEmpty(rule);
                     BuildRow(picker, true);
                     WrapReturn(picker);
                 }
@@ -518,7 +518,7 @@ namespace DSPQualitySystem.Patches
             {
                 return;
             }
-            int rule = _on ? QualityMath.PackSplitterRule(_itemId, _min) : 0;
+            int rule = _on ? QualityMath.PackSplitterRule(_itemId, _min) : QualityMath.SplitterRuleNone;
             QualityData.SetSplitterRule(_planetId, _entityId, _port, rule);
             _writes++;
             QualityEnv.LogInfo(Tag + "splitter port=" + _port + " on=" + _on + " item=" + _itemId + " min=" + _min + " p=" + _planetId + " e=" + _entityId);

@@ -716,23 +716,23 @@ namespace DSPQualitySystem.Patches
 
         // Walks the stacked storage chain from the top down, each storage under its entity mutex.
         // A chest with a battle base has its banned grids excluded from the reachable range.
-        private static bool FilterStorage(PlanetFactory factory, int storageId, int filter, int[] needs, int min,
+        private static bool FilterStorage(PlanetFactory factory, int entityId, int filter, int[] needs, int min,
             out byte stack, out byte inc, ref int result)
         {
             stack = 1;
             inc = 0;
             result = 0;
             FactoryStorage pool = factory.factoryStorage;
-            if (pool == null || pool.storagePool == null || storageId <= 0)
+            if (pool == null || pool.storagePool == null || entityId <= 0)
             {
                 return true;
             }
             EntityData[] entities = factory.entityPool;
-            if (entities == null || storageId >= entities.Length)
+            if (entities == null || entityId >= entities.Length)
             {
                 return true;
             }
-            int containerId = entities[storageId].storageId;
+            int containerId = entities[entityId].storageId;
             if (containerId <= 0 || containerId >= pool.storagePool.Length)
             {
                 return true;
@@ -963,7 +963,7 @@ namespace DSPQualitySystem.Patches
             int count = QualityData.GetPoolCount(planetId, entityId);
             int removeInc;
             int remaining;
-            int points = QualityMath.TakeOne(poolInc, count, 10, out removeInc, out remaining);
+            int points = QualityMath.TakeOne(poolInc, count, QualityMath.IncPerItemMax, out removeInc, out remaining);
             bool eligible = points >= min;
             if (!eligible)
             {

@@ -186,7 +186,7 @@ namespace DSPQualitySystem.Patches
                 QualityEnv.LogInfo("[QSystem][splitters] in-window checkbox built: " +
                     (_cloneUsed ? "cloned UIToggle '" + _sourceName + "'" : "uGUI fallback") +
                     " under '" + host.name + "' via=" + (viaTitle ? "title-parent" : "windowTrans") +
-                    " anchorMin=anchorMax=(0,1) pivot=(0,1) anchoredPosition=(" + (viaTitle ? RowLeft : BoxSize) +
+                    " anchorMin=anchorMax=(0,1) pivot=(0,1) anchoredPosition=(" + (viaTitle ? RowLeft : 18f) +
                     "," + (viaTitle ? RowTop : -64f) + ") size=(" + RowWidth + "," + RowHeight +
                     ") font=" + LabelFontSize + " labelLeft=" + LabelLeft);
                 return true;
@@ -246,7 +246,7 @@ namespace DSPQualitySystem.Patches
             rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = viaTitle
                 ? new Vector2(RowLeft, RowTop)
-                : new Vector2(BoxSize, -64f);
+                : new Vector2(18f, -64f);
             rect.sizeDelta = new Vector2(RowWidth, RowHeight);
             rect.localScale = Vector3.one;
         }
@@ -328,14 +328,14 @@ namespace DSPQualitySystem.Patches
                     if (vn.image == null) vn.image = clone.GetComponentInChildren<Image>();
                 }
                 // The clone's own captions are blanked and disabled; the row has its own label.
-                var committed = clone.GetComponentsInChildren<Text>(true);
+                var captions = clone.GetComponentsInChildren<Text>(true);
                 // The true flag also collects inactive children, so a caption enabled later still
                 // shows nothing.
-                for (int i = 0; i < committed.Length; i++)
+                for (int i = 0; i < captions.Length; i++)
                 {
-                    if (committed[i] == null) continue;
-                    committed[i].text = string.Empty;
-                    committed[i].enabled = false;
+                    if (captions[i] == null) continue;
+                    captions[i].text = string.Empty;
+                    captions[i].enabled = false;
                 }
                 _toggle = t;
                 _vanilla = vn;
