@@ -6,7 +6,7 @@ using UnityEngine;
 namespace DSPQualitySystem.Patches
 {
     // =====================================================================
-    // P5 shared helpers: config gates, capped [QSystem] logging, one-time
+    // Shared helpers: config gates, capped [QSystem] logging, one-time
     // warnings per key, periodic effective counters and planet id
     // resolution.
     // =====================================================================

@@ -7,7 +7,7 @@ using DSPQualitySystem.Diag;
 
 namespace DSPQualitySystem.Patches
 {
-    // P0 — gate the vanilla quality tables.
+    // Gate the vanilla quality tables.
     //
     // Cargo.incTable / incTableMilli and Cargo.powerTable / powerTableRatio are
     // plain static int[]/double[] (Cargo.cs), so a prefix on GameMain.Begin (and
@@ -31,7 +31,7 @@ namespace DSPQualitySystem.Patches
         private static int[] _vanillaPower;
         private static double[] _vanillaPowerRatio;
 
-        // Apply the P0 table gate right now, logging the full array values.
+        // Apply the table gate right now, logging the full array values.
         // Returns true when the tables were rewritten, false when they were
         // restored to the vanilla baseline or skipped.
         public static bool Apply(string reason)
@@ -39,7 +39,7 @@ namespace DSPQualitySystem.Patches
             return Apply(reason, true);
         }
 
-        // Apply the P0 table gate right now: rewrite the tables when the
+        // Apply the table gate right now: rewrite the tables when the
         // quality system is enabled, otherwise restore the vanilla baseline.
         // logArrays=false skips the per-array dump.
         public static bool Apply(string reason, bool logArrays)

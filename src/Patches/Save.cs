@@ -6,7 +6,7 @@ using HarmonyLib;
 
 namespace DSPQualitySystem.Patches
 {
-    // e1.4: mod-data is embedded inside the .dsv itself, right after the vanilla
+    // Mod-data is embedded inside the .dsv itself, right after the vanilla
     // fields, via two postfixes around GameData.Export / Import. Import runs
     // inside game Load before the vanilla factory binding, so StorageGrids must
     // be fully restored by then.
@@ -63,7 +63,7 @@ namespace DSPQualitySystem.Patches
             {
                 if (QualitySave.LastEmbeddedWriteOk)
                 {
-                    // e1.4: quality data now travels inside the .dsv; remove the
+                    // Quality data now travels inside the .dsv; remove the
                     // legacy sidecar so the two never silently diverge. Skipped
                     // when the embedded write failed/skipped (save is vanilla-only
                     // then, so the sidecar is still the only source).

@@ -6,7 +6,7 @@ using BepInEx.Logging;
 namespace DSPQualitySystem.Patches
 {
 
-    // P3 speed bonus (assembler + miner): power factor based on the building quality level.
+    // Speed bonus (assembler + miner): power factor based on the building quality level.
     internal static class Speed
     {
         // =============== assembler + miner ===============
