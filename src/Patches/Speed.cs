@@ -81,7 +81,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 HarmonyMethod hp = new HarmonyMethod(prefix);
-                hp.priority = EffectiveLogEvery;
+                hp.priority = Priority.Low;
                 harmony.Patch(target, prefix: hp);
                 ArmedAssembler = true;
             }
@@ -106,7 +106,7 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
                 HarmonyMethod hp = new HarmonyMethod(prefix);
-                hp.priority = EffectiveLogEvery;
+                hp.priority = Priority.Low;
                 harmony.Patch(target, prefix: hp);
                 ArmedMiner = true;
             }
@@ -120,7 +120,7 @@ namespace DSPQualitySystem.Patches
         //
         // Signature: float InternalUpdate(float power, int[] productRegister, int[] consumeRegister)
         // power is taken by ref, so the original method reads the boosted value.
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         
         private static void AssemblerPrefix(ref AssemblerComponent __instance, ref float power)
         {
@@ -156,7 +156,7 @@ namespace DSPQualitySystem.Patches
         // Signature: public float InternalUpdate(PlanetFactory factory, VeinData[] veinPool, float miningCostRate,
         //                                       float miningDamageRate, float power, int[] productRegister)
         // The planet comes from factory.planetId, or QualityEnv.CurrentPlanetId when factory is null.
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         
         private static void MinerPrefix(ref MinerComponent __instance, PlanetFactory factory, ref float power)
         {
