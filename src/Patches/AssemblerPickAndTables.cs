@@ -71,7 +71,7 @@ namespace DSPQualitySystem.Patches
             byte qInc = 0;
             try
             {
-                if ((ioTargetTypedId & TypeMask) != 0x02000000u)
+                if ((ioTargetTypedId & TypeMask) != (uint)EFactoryIOTargetType.Assembler)
                 {
                     return true; // only assemblerPool is indexed with the id part
                 }

@@ -8,7 +8,7 @@ namespace DSPQualitySystem.Patches
     {
         private const int DebugLogLimit = 20;
         private const int BatchProbeLimit = 60;
-        private const int MaxEntityId = 1048576;
+        private const int MaxEntityId = QualityData.MaxEntityId;
         private static int _reconcileLogs;
         private static int _batchProbes;
 
@@ -65,7 +65,7 @@ namespace DSPQualitySystem.Patches
                 int latest = requireCounts.Length;
                 if (served.Length < latest) latest = served.Length;
                 if (incServed.Length < latest) latest = incServed.Length;
-                int batchMin = 10;
+                int batchMin = QualityMath.IncPerItemMax;
                 for (int i = 0; i < latest; i++)
                 {
                     int required = requireCounts[i];
@@ -80,7 +80,7 @@ namespace DSPQualitySystem.Patches
                     }
                     int inc = incServed[i];
                     if (inc < 0) inc = 0;
-                    int avg = QualityMath.BatchInputLevel(inc, count, 10);
+                    int avg = QualityMath.BatchInputLevel(inc, count, QualityMath.IncPerItemMax);
                     if (avg < batchMin) batchMin = avg;
                 }
 
@@ -141,7 +141,7 @@ namespace DSPQualitySystem.Patches
                 }
 
                 int products = produced.Length;
-                if (products > 4) products = 4;
+                if (products > QualityData.ProducedSlots) products = QualityData.ProducedSlots;
                 int inputLevel = QualityData.GetInputLevel(planetId, entityId);
                 if (inputLevel < 0) inputLevel = 0;
 

@@ -89,9 +89,9 @@ namespace DSPQualitySystem.Patches
                 {
                     inc = 0;
                 }
-                else if (inc > 10)
+                else if (inc > QualityMath.IncPerItemMax)
                 {
-                    inc = 10;
+                    inc = QualityMath.IncPerItemMax;
                 }
                 // Keyed by the item id from before the call, since the hand may hold nothing
                 // afterwards.
@@ -224,7 +224,7 @@ namespace DSPQualitySystem.Patches
                 {
                     return; // missing key: write nothing
                 }
-                int id = inc > 10 ? 10 : inc;
+                int id = inc > QualityMath.IncPerItemMax ? QualityMath.IncPerItemMax : inc;
                 QualityData.SetBuildingInc(__instance.planetId, __result, (byte)id);
                 Diag.Probes.RecordBuildBinding(__result, id);
                 PowerRange.ApplyForEntity(__instance, __instance.planetId, __result);

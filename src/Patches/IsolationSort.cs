@@ -328,7 +328,7 @@ namespace DSPQualitySystem.Patches
                 {
                     return;
                 }
-                if (_debugLogged >= 20)
+                if (_debugLogged >= PatchCommon.DebugLogLimit)
                 {
                     return;
                 }

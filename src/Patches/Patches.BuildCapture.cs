@@ -54,9 +54,9 @@ namespace DSPQualitySystem.Patches
                 {
                     level = 0;
                 }
-                else if (level > 10)
+                else if (level > QualityMath.IncPerItemMax)
                 {
-                    level = 10;
+                    level = QualityMath.IncPerItemMax;
                 }
                 BuildQualityStash.Push(__state.itemId, level);
             }
@@ -156,7 +156,7 @@ namespace DSPQualitySystem.Patches
                 {
                     return;
                 }
-                int level = inc > 10 ? 10 : inc;
+                int level = inc > QualityMath.IncPerItemMax ? QualityMath.IncPerItemMax : inc;
                 QualityData.SetBuildingInc(__instance.planetId, __result, (byte)level);
                 Probes.RecordBuildBinding(__result, level);
                 PowerRange.ApplyForEntity(__instance, __instance.planetId, __result);

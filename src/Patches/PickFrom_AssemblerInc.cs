@@ -8,7 +8,7 @@ namespace DSPQualitySystem.Patches
     {
         private const uint TypeMask = 0xFF000000u;
         private const uint IdMask = 0xFFFFFFu;
-        private const uint AssemblerTypeTag = 0x02000000u;
+        private const uint AssemblerTypeTag = (uint)EFactoryIOTargetType.Assembler;
 
         private static System.Reflection.MethodBase TargetMethod()
         {

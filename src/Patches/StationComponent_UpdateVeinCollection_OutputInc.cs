@@ -97,7 +97,7 @@ namespace DSPQualitySystem.Patches
                 {
                     _debugLogged++;
                     Info("vein collector transfer p=" + planetId + " e=" + entityId + " added=" + added +
-                        " perItem=" + perItem + " inc=" + storage[0].inc + "/" + (storage[0].count * 10));
+                        " perItem=" + perItem + " inc=" + storage[0].inc + "/" + (storage[0].count * QualityMath.IncPerItemMax));
                 }
             }
             catch (Exception ex)
