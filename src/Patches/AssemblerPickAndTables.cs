@@ -109,12 +109,12 @@ namespace DSPQualitySystem.Patches
                 {
                     // Re-read inside the lock; produced is an array, so the decrement in
                     // PickProduct writes into the counts the pool entry refers to.
-                    AssemblerComponent a = fs.assemblerPool[assemblerId];
-                    int[] products = a.recipeExecuteData == null ? null : a.recipeExecuteData.products;
-                    int[] produced = a.produced;
+                    AssemblerComponent assembler = fs.assemblerPool[assemblerId];
+                    int[] products = assembler.recipeExecuteData == null ? null : assembler.recipeExecuteData.products;
+                    int[] produced = assembler.produced;
                     // A cleared slot or an assembler without a recipe yields an empty pick without
                     // running the game's body.
-                    if (a.id <= 0 || products == null || produced == null)
+                    if (assembler.id <= 0 || products == null || produced == null)
                     {
                         __result = 0;
                         return false;

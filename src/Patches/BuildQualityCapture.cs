@@ -224,9 +224,9 @@ namespace DSPQualitySystem.Patches
                 {
                     return; // missing key: write nothing
                 }
-                int id = inc > QualityMath.IncPerItemMax ? QualityMath.IncPerItemMax : inc;
-                QualityData.SetBuildingInc(__instance.planetId, __result, (byte)id);
-                Diag.Probes.RecordBuildBinding(__result, id);
+                int level = inc > QualityMath.IncPerItemMax ? QualityMath.IncPerItemMax : inc;
+                QualityData.SetBuildingInc(__instance.planetId, __result, (byte)level);
+                Diag.Probes.RecordBuildBinding(__result, level);
                 PowerRange.ApplyForEntity(__instance, __instance.planetId, __result);
             }
             catch (Exception e)

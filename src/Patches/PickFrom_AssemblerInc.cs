@@ -59,10 +59,10 @@ namespace DSPQualitySystem.Patches
 
                 lock (__instance.entityMutexs[entityId])
                 {
-                    AssemblerComponent a = fs.assemblerPool[id];
-                    int[] products = (a.recipeExecuteData == null) ? null : a.recipeExecuteData.products;
-                    int[] produced = a.produced;
-                    if (a.id <= 0 || products == null || produced == null)
+                    AssemblerComponent assembler = fs.assemblerPool[id];
+                    int[] products = (assembler.recipeExecuteData == null) ? null : assembler.recipeExecuteData.products;
+                    int[] produced = assembler.produced;
+                    if (assembler.id <= 0 || products == null || produced == null)
                     {
                         __result = 0;
                         return false;
