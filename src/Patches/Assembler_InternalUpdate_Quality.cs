@@ -43,13 +43,13 @@ namespace DSPQualitySystem.Patches
                 QualityData.SetPendingLevel(planetId, entityId, -1);
                 QualityData.SetWasReplicating(planetId, entityId, __instance.replicating ? (byte)1 : (byte)0);
 
-                RecipeExecuteData latestRecipeExecuteData = __instance.recipeExecuteData;
-                if (latestRecipeExecuteData == null)
+                RecipeExecuteData recipeExecuteData = __instance.recipeExecuteData;
+                if (recipeExecuteData == null)
                 {
                     return;
                 }
 
-                int[] requireCounts = latestRecipeExecuteData.requireCounts;
+                int[] requireCounts = recipeExecuteData.requireCounts;
                 if (requireCounts == null || requireCounts.Length == 0)
                 {
                     return;
@@ -62,11 +62,11 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
 
-                int latest = requireCounts.Length;
-                if (served.Length < latest) latest = served.Length;
-                if (incServed.Length < latest) latest = incServed.Length;
+                int slots = requireCounts.Length;
+                if (served.Length < slots) slots = served.Length;
+                if (incServed.Length < slots) slots = incServed.Length;
                 int batchMin = QualityMath.IncPerItemMax;
-                for (int i = 0; i < latest; i++)
+                for (int i = 0; i < slots; i++)
                 {
                     int required = requireCounts[i];
                     if (required <= 0)
@@ -88,7 +88,7 @@ namespace DSPQualitySystem.Patches
                 {
                     _batchProbes++;
                     string detail = "";
-                    for (int probe = 0; probe < latest; probe++)
+                    for (int probe = 0; probe < slots; probe++)
                     {
                         detail += " s" + probe + "=" + served[probe] + "/" + incServed[probe] + "/" + requireCounts[probe];
                     }
@@ -128,8 +128,8 @@ namespace DSPQualitySystem.Patches
                     return;
                 }
 
-                RecipeExecuteData latestRecipeExecuteData = __instance.recipeExecuteData;
-                if (latestRecipeExecuteData == null || latestRecipeExecuteData.products == null || latestRecipeExecuteData.products.Length == 0)
+                RecipeExecuteData recipeExecuteData = __instance.recipeExecuteData;
+                if (recipeExecuteData == null || recipeExecuteData.products == null || recipeExecuteData.products.Length == 0)
                 {
                     return;
                 }
