@@ -119,7 +119,7 @@ namespace DSPQualitySystem.Patches
                 MethodInfo createPrebuilds = typeof(BuildTool_Click).GetMethod("CreatePrebuilds",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
                     null, Type.EmptyTypes, null);
-                MethodInfo pasteExport = typeof(BuildTool_BlueprintPaste).GetMethod("CreatePrebuilds",
+                MethodInfo pastePrebuilds = typeof(BuildTool_BlueprintPaste).GetMethod("CreatePrebuilds",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
                     null, Type.EmptyTypes, null);
                 MethodInfo openHand = typeof(ConsumePriority).GetMethod("HandBuildPrefix", BindingFlags.Static | BindingFlags.NonPublic);
@@ -128,7 +128,7 @@ namespace DSPQualitySystem.Patches
                 MethodInfo closePaste = typeof(ConsumePriority).GetMethod("PastePostfix", BindingFlags.Static | BindingFlags.NonPublic);
 
                 if (useHand == null || takeTail == null || handPrefix == null || handPostfix == null
-                    || takePrefix == null || createPrebuilds == null || pasteExport == null
+                    || takePrefix == null || createPrebuilds == null || pastePrebuilds == null
                     || openHand == null || closeHand == null || openPaste == null || closePaste == null)
                 {
                     Disable("consumption patch targets not found");
@@ -146,7 +146,7 @@ namespace DSPQualitySystem.Patches
                     prefix: new HarmonyMethod(openHand),
                     postfix: new HarmonyMethod(closeHand));
 
-                harmony.Patch(pasteExport,
+                harmony.Patch(pastePrebuilds,
                     prefix: new HarmonyMethod(openPaste),
                     postfix: new HarmonyMethod(closePaste));
 
@@ -233,8 +233,8 @@ namespace DSPQualitySystem.Patches
                 if (!_armed || !InConsumeWindow || !PreferEnabled) { return; }
 
                 int itemId = __state.itemId;
-                int reqCount = __state.count;
-                if (itemId <= 0 || reqCount <= 0) { return; }
+                int handCount = __state.count;
+                if (itemId <= 0 || handCount <= 0) { return; }
 
                 StorageComponent package = __instance.package;
                 if (package == null || package.grids == null) { return; }
@@ -243,9 +243,9 @@ namespace DSPQualitySystem.Patches
                 if (best < 0) { return; }
 
                 StorageComponent.GRID bestGrid = package.grids[best];
-                if (!QualityMath.ShouldSwapHand(__instance.inhandItemInc, reqCount, bestGrid.inc, bestGrid.count)) { return; }
+                if (!QualityMath.ShouldSwapHand(__instance.inhandItemInc, handCount, bestGrid.inc, bestGrid.count)) { return; }
 
-                int handPer = PerHundredths(__instance.inhandItemInc, reqCount);
+                int handPer = PerHundredths(__instance.inhandItemInc, handCount);
                 int bestPer = PerHundredths(bestGrid.inc, bestGrid.count);
 
                 int stackNow = bestGrid.count;
@@ -262,7 +262,7 @@ namespace DSPQualitySystem.Patches
                 _swapped++;
 
                 LogDebug("[QSystem][consume] pick item=" + itemId + " planet=" + QualityEnv.CurrentPlanetId
-                    + " hand=" + FormatPer100(handPer) + "x" + reqCount + " -> grid=" + best
+                    + " hand=" + FormatPer100(handPer) + "x" + handCount + " -> grid=" + best
                     + " " + FormatPer100(bestPer) + "x" + stackNow + " reason=higher");
             }
             catch (Exception ex)
