@@ -135,19 +135,19 @@ namespace DSPQualitySystem.Patches
                 }
             }
 
-            List<CodeInstruction> rep1 = new List<CodeInstruction>(new CodeInstruction[] {
+            List<CodeInstruction> shipCall = new List<CodeInstruction>(new CodeInstruction[] {
                 new CodeInstruction(OpCodes.Ldarg_1),
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldfld, EntityIdField),
                 new CodeInstruction(OpCodes.Call, ShipHelper)
             });
-            rep1[0].labels.AddRange(codes[anchorC].labels);
-            rep1[0].labels.AddRange(codes[anchorC + 1].labels);
-            rep1[0].labels.AddRange(codes[call].labels);
+            shipCall[0].labels.AddRange(codes[anchorC].labels);
+            shipCall[0].labels.AddRange(codes[anchorC + 1].labels);
+            shipCall[0].labels.AddRange(codes[call].labels);
             codes.RemoveRange(anchorC, 3);
-            codes.InsertRange(anchorC, rep1);
+            codes.InsertRange(anchorC, shipCall);
 
-            List<CodeInstruction> rep2 = new List<CodeInstruction>(new CodeInstruction[] {
+            List<CodeInstruction> produceCall = new List<CodeInstruction>(new CodeInstruction[] {
                 new CodeInstruction(OpCodes.Ldarg_1),
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldfld, EntityIdField),
@@ -158,7 +158,7 @@ namespace DSPQualitySystem.Patches
                 new CodeInstruction(OpCodes.Call, ProduceHelper),
                 new CodeInstruction(OpCodes.Pop)
             });
-            codes.InsertRange(totalWrite + 1, rep2);
+            codes.InsertRange(totalWrite + 1, produceCall);
 
             Installed = true;
             SiteA = 1;
