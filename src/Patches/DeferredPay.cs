@@ -139,11 +139,11 @@ namespace DSPQualitySystem.Patches
             }
             try
             {
-                int pay = 0;
+                int points = 0;
                 int count = 0;
                 for (int i = 0; i < Pending.Count; i++)
                 {
-                    pay += Pending[i].Inc;
+                    points += Pending[i].Inc;
                     count += Pending[i].Count;
                 }
                 Pending.Clear();
@@ -151,7 +151,7 @@ namespace DSPQualitySystem.Patches
                 {
                     return;
                 }
-                Accumulate(prebuildId, pay, count);
+                Accumulate(prebuildId, points, count);
                 if (!IsFullyPaid(__instance, prebuildId))
                 {
                     return;

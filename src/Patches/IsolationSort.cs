@@ -93,17 +93,17 @@ namespace DSPQualitySystem.Patches
                 return false;
             }
 
-            MethodInfo pre = typeof(IsolationSort).GetMethod(
+            MethodInfo prefix = typeof(IsolationSort).GetMethod(
                 "SortPrefix",
                 BindingFlags.NonPublic | BindingFlags.Static);
-            if (pre == null)
+            if (prefix == null)
             {
                 _reason = "SortPrefix missing";
                 WarnOnce("isolation.sort.install", _reason);
                 return false;
             }
 
-            harmony.Patch(target, prefix: new HarmonyMethod(pre));
+            harmony.Patch(target, prefix: new HarmonyMethod(prefix));
             if (Plugin.Log != null)
             {
                 Plugin.Log.LogInfo(

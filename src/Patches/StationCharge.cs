@@ -117,16 +117,16 @@ namespace DSPQualitySystem.Patches
             try
             {
                 if (pcPool == null) return;
-                int pcIdInst = __instance.pcId;
-                if (pcIdInst < 0 || pcIdInst >= pcPool.Length) return;
+                int pcId = __instance.pcId;
+                if (pcId < 0 || pcId >= pcPool.Length) return;
 
                 long energy = __instance.energy;
                 long eMax = __instance.energyMax;
                 long ePerTick = __instance.energyPerTick;
                 if (eMax <= 0 || energy >= eMax - 1) return;   // no capacity or already full
                 if (ePerTick <= 0) return;
-                long reqE = pcPool[pcIdInst].requiredEnergy;
-                if (reqE <= 0) return;
+                long requiredEnergy = pcPool[pcId].requiredEnergy;
+                if (requiredEnergy <= 0) return;
                 int planetId = __instance.planetId;
                 if (planetId < 0) return;
                 int eid = __instance.entityId;
@@ -138,10 +138,10 @@ namespace DSPQualitySystem.Patches
                 // only raise the cap, never lower it
                 if (cap <= 0 || cap <= ePerTick) return;
 
-                pcPool[pcIdInst].requiredEnergy = cap;
+                pcPool[pcId].requiredEnergy = cap;
                 float factor = (float)cap / (float)ePerTick;
                 _effective++;
-                LogDebug(eid, level, factor, ePerTick, cap, reqE);
+                LogDebug(eid, level, factor, ePerTick, cap, requiredEnergy);
                 if (_effective % EffectiveLogEvery == 0) LogEffective(_effective);
             }
             catch (Exception ex)

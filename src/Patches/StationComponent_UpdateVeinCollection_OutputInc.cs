@@ -24,12 +24,12 @@ namespace DSPQualitySystem.Patches
             __state = 0;
             try
             {
-                StationStore[] pre = __instance.storage;
-                if (pre == null || pre.Length == 0)
+                StationStore[] storage = __instance.storage;
+                if (storage == null || storage.Length == 0)
                 {
                     return;
                 }
-                __state = pre[0].count;
+                __state = storage[0].count;
             }
             catch (Exception ex)
             {
