@@ -517,7 +517,7 @@ namespace DSPQualitySystem.Patches
             try
             {
                 // pts/item, 0..10
-                return ((double)per100 / 100.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "pts";
+                return (per100 / 100.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "pts";
             }
             catch (Exception) { return per100 + "pts/100"; }
         }

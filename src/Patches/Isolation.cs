@@ -168,8 +168,7 @@ namespace DSPQualitySystem.Patches
                     return true; // not eligible: vanilla merge unchanged
                 }
 
-                int added = QualityData.AddIsolatedStacked(__instance, itemId, count, inc, out remainInc);
-                __result = added;
+                __result = QualityData.AddIsolatedStacked(__instance, itemId, count, inc, out remainInc);
                 _splits++;
 
                 return false;

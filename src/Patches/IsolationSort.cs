@@ -153,7 +153,7 @@ namespace DSPQualitySystem.Patches
                     }
                 }
                 ItemProtoSet ldb = LDB.items;
-                if ((UnityEngine.Object)ldb == (UnityEngine.Object)null)
+                if (ldb == null)
                 {
                     return true;
                 }
@@ -400,7 +400,7 @@ namespace DSPQualitySystem.Patches
                 {
                     Plugin.Log.LogWarning(
                         "[QSystem][isolation] NOT ARMED (vanilla sort): "
-                        + key + ": " + (detail == null ? (string)null : detail.ToString()));
+                        + key + ": " + (detail == null ? null : detail.ToString()));
                 }
             }
             catch (Exception)

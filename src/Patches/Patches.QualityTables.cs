@@ -87,9 +87,9 @@ namespace DSPQualitySystem.Patches
             for (int level = 0; level < entries; level++)
             {
                 Cargo.incTable[level] = perPoint * level;
-                Cargo.incTableMilli[level] = (double)perPoint * 0.001 * (double)level;
+                Cargo.incTableMilli[level] = perPoint * 0.001 * level;
                 Cargo.powerTable[level] = powerPerPoint * level;
-                Cargo.powerTableRatio[level] = 1.0 + (double)(powerPerPoint * level) / 1000.0;
+                Cargo.powerTableRatio[level] = 1.0 + powerPerPoint * level / 1000.0;
             }
 
             log.LogInfo("[QSystem][tables] applied (" + reason + "): perPoint=" + perPoint +
