@@ -93,17 +93,17 @@ namespace DSPQualitySystem.Patches
                 return false;
             }
 
-            MethodInfo pre = typeof(IsolationSort).GetMethod(
+            MethodInfo prefix = typeof(IsolationSort).GetMethod(
                 "SortPrefix",
                 BindingFlags.NonPublic | BindingFlags.Static);
-            if (pre == null)
+            if (prefix == null)
             {
                 _reason = "SortPrefix missing";
                 WarnOnce("isolation.sort.install", _reason);
                 return false;
             }
 
-            harmony.Patch(target, prefix: new HarmonyMethod(pre));
+            harmony.Patch(target, prefix: new HarmonyMethod(prefix));
             if (Plugin.Log != null)
             {
                 Plugin.Log.LogInfo(
@@ -153,7 +153,7 @@ namespace DSPQualitySystem.Patches
                     }
                 }
                 ItemProtoSet ldb = LDB.items;
-                if ((UnityEngine.Object)ldb == (UnityEngine.Object)null)
+                if (ldb == null)
                 {
                     return true;
                 }
@@ -328,7 +328,7 @@ namespace DSPQualitySystem.Patches
                 {
                     return;
                 }
-                if (_debugLogged >= 20)
+                if (_debugLogged >= PatchCommon.DebugLogLimit)
                 {
                     return;
                 }
@@ -400,7 +400,7 @@ namespace DSPQualitySystem.Patches
                 {
                     Plugin.Log.LogWarning(
                         "[QSystem][isolation] NOT ARMED (vanilla sort): "
-                        + key + ": " + (detail == null ? (string)null : detail.ToString()));
+                        + key + ": " + (detail == null ? null : detail.ToString()));
                 }
             }
             catch (Exception)

@@ -7,7 +7,7 @@ using DSPQualitySystem.Diag;
 
 namespace DSPQualitySystem.Patches
 {
-    // P0 — gate the vanilla quality tables.
+    // Gate the vanilla quality tables.
     //
     // Cargo.incTable / incTableMilli and Cargo.powerTable / powerTableRatio are
     // plain static int[]/double[] (Cargo.cs), so a prefix on GameMain.Begin (and
@@ -31,7 +31,7 @@ namespace DSPQualitySystem.Patches
         private static int[] _vanillaPower;
         private static double[] _vanillaPowerRatio;
 
-        // Apply the P0 table gate right now, logging the full array values.
+        // Apply the table gate right now, logging the full array values.
         // Returns true when the tables were rewritten, false when they were
         // restored to the vanilla baseline or skipped.
         public static bool Apply(string reason)
@@ -39,7 +39,7 @@ namespace DSPQualitySystem.Patches
             return Apply(reason, true);
         }
 
-        // Apply the P0 table gate right now: rewrite the tables when the
+        // Apply the table gate right now: rewrite the tables when the
         // quality system is enabled, otherwise restore the vanilla baseline.
         // logArrays=false skips the per-array dump.
         public static bool Apply(string reason, bool logArrays)
@@ -87,9 +87,9 @@ namespace DSPQualitySystem.Patches
             for (int level = 0; level < entries; level++)
             {
                 Cargo.incTable[level] = perPoint * level;
-                Cargo.incTableMilli[level] = (double)perPoint * 0.001 * (double)level;
+                Cargo.incTableMilli[level] = perPoint * 0.001 * level;
                 Cargo.powerTable[level] = powerPerPoint * level;
-                Cargo.powerTableRatio[level] = 1.0 + (double)(powerPerPoint * level) / 1000.0;
+                Cargo.powerTableRatio[level] = 1.0 + powerPerPoint * level / 1000.0;
             }
 
             log.LogInfo("[QSystem][tables] applied (" + reason + "): perPoint=" + perPoint +

@@ -24,12 +24,12 @@ namespace DSPQualitySystem.Patches
             __state = 0;
             try
             {
-                StationStore[] pre = __instance.storage;
-                if (pre == null || pre.Length == 0)
+                StationStore[] storage = __instance.storage;
+                if (storage == null || storage.Length == 0)
                 {
                     return;
                 }
-                __state = pre[0].count;
+                __state = storage[0].count;
             }
             catch (Exception ex)
             {
@@ -97,7 +97,7 @@ namespace DSPQualitySystem.Patches
                 {
                     _debugLogged++;
                     Info("vein collector transfer p=" + planetId + " e=" + entityId + " added=" + added +
-                        " perItem=" + perItem + " inc=" + storage[0].inc + "/" + (storage[0].count * 10));
+                        " perItem=" + perItem + " inc=" + storage[0].inc + "/" + (storage[0].count * QualityMath.IncPerItemMax));
                 }
             }
             catch (Exception ex)
