@@ -418,7 +418,8 @@ namespace DSPQualitySystem.Save
                 bool firstSv2 = true;
                 if (filters != null && filters.splitterRuleCount > 0)
                 {
-                    for (int eId = 0; eId < filters.capacity; eId++)
+                    int capacity = filters.capacity;
+                    for (int eId = 0; eId < capacity; eId++)
                     {
                         int baseIndex = eId * SplitterPortsPerEntity;
                         if (baseIndex + SplitterPortsPerEntity > filters.splitterRules.Length) break;
